@@ -1,0 +1,12 @@
+using Avalonia.Controls;
+
+namespace PelvaVio.V3.Desktop.Views;
+
+public partial class WaterfallView : UserControl
+{
+    public WaterfallView()
+    {
+        // Loads the XAML tree whose bindings expect a MainWindowViewModel DataContext.
+        InitializeComponent();
+    }
+}
