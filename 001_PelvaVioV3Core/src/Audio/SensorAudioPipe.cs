@@ -269,18 +269,45 @@ public sealed class SensorAudioPipe
             // Gap is judged against the last timed push only; untimed pushes do not update
             // lastTRelMs.
             var gap = AudioGapPolicy.ForTimelineMs(lastTRelMs, tRelMs, sampleCount, sampleRateHz, ring.Length);
-            if (gap.Kind == GapKind.Clear)
-            {
-                // Buffered audio is dropped when the gap is too long to fill with silence.
-                head = tail = count = 0;
-            }
-            else if (gap.Kind == GapKind.Insert)
-            {
-                for (var i = 0; i < gap.SilenceSamples; i++) WriteOneLocked(0f);
-            }
-            for (var i = 0; i < sampleCount; i++) WriteOneLocked(processed[i]);
+            WriteAfterGapLocked(gap, processed[..sampleCount]);
             lastTRelMs = tRelMs;
         }
+    }
+
+    /// <summary>
+    /// シーケンス番号付きの書き込み。欠番は無音で埋め、ストリーム再開や上限を超える欠落ではリングをクリアする。
+    /// </summary>
+    public void PushInt16Sequenced(short[] samples, int offset, int sampleCount, int sampleRateHz, long seq, long tsMs)
+    {
+        const int StackLimit = 1024;
+        Span<float> processed = sampleCount <= StackLimit
+            ? stackalloc float[StackLimit]
+            : new float[sampleCount];
+        ProcessInt16(samples, offset, sampleCount, sampleRateHz, processed);
+
+        lock (ringLock)
+        {
+            // Gap is judged against the last sequenced push only.
+            var gap = AudioGapPolicy.ForSequence(lastSeq, seq, lastSeqTs, tsMs, sampleCount, ring.Length);
+            WriteAfterGapLocked(gap, processed[..sampleCount]);
+            lastSeq = seq;
+            lastSeqTs = tsMs;
+        }
+    }
+
+    /// <summary>Applies a gap decision, then writes the processed samples (ringLock held).</summary>
+    private void WriteAfterGapLocked(GapResult gap, ReadOnlySpan<float> processed)
+    {
+        if (gap.Kind == GapKind.Clear)
+        {
+            // Buffered audio is dropped when the gap is too long to fill with silence.
+            head = tail = count = 0;
+        }
+        else if (gap.Kind == GapKind.Insert)
+        {
+            for (var i = 0; i < gap.SilenceSamples; i++) WriteOneLocked(0f);
+        }
+        for (var i = 0; i < processed.Length; i++) WriteOneLocked(processed[i]);
     }
 
     /// <summary>
