@@ -1695,7 +1695,7 @@ public sealed class MainWindowViewModel : ViewModelBase, IDisposable
         get => listenMode == ListenMode.KnockFocus;
         set
         {
-            var v = value ? ListenMode.KnockFocus : ListenMode.RawTick;
+            var v = value ? ListenMode.KnockFocus : ListenMode.Natural;
             if (v == listenMode) return;
             listenMode = v;
             ApplyListenMode();
