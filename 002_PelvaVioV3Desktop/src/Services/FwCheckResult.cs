@@ -6,7 +6,7 @@ namespace PelvaVio.V3.Desktop.Services;
 public abstract record FwCheckResult
 {
     /// <summary>An update is available (server version strictly newer).</summary>
-    public sealed record Available(FwUpdateManifest Manifest, string BoardVersion) : FwCheckResult;
+    public sealed record Available(FwUpdateManifest Manifest, string? BoardVersion) : FwCheckResult;
     /// <summary>The board is already on the latest (or newer) firmware.</summary>
     public sealed record UpToDate(string BoardVersion) : FwCheckResult;
     /// <summary>The release source had no release published.</summary>
