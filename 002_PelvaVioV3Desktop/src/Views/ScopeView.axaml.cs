@@ -9,7 +9,7 @@ namespace PelvaVio.V3.Desktop.Views;
 public partial class ScopeView : UserControl
 {
     /// <summary>
-    /// Layout and bindings live in ScopeView.axaml; DataContext must be MainWindowViewModel.
+    /// Layout and bindings live in ScopeView.axaml; DataContext is the ScopeViewModel.
     /// </summary>
     public ScopeView()
     {

@@ -6,7 +6,7 @@ public partial class WaterfallView : UserControl
 {
     public WaterfallView()
     {
-        // Loads the XAML tree whose bindings expect a MainWindowViewModel DataContext.
+        // Loads the XAML tree bound to its WaterfallViewModel DataContext.
         InitializeComponent();
     }
 }

@@ -1,0 +1,213 @@
+using System;
+using System.ComponentModel;
+using Avalonia.Threading;
+using PelvaVio.V3.Core;
+using PelvaVio.V3.Protocol;
+
+namespace PelvaVio.V3.Desktop.ViewModels;
+
+/// <summary>
+/// Scope screen: the last <see cref="WindowSamples"/> RAW samples per channel in a ring the plot
+/// unwraps from <see cref="WriteIndex"/>. Samples arrive on the parser thread, optionally through
+/// the display-only <see cref="ScopeBandPass"/>; <see cref="Updated"/> fires on the UI thread.
+/// </summary>
+public sealed class ScopeViewModel : ViewModelBase, IDisposable
+{
+    /// <summary>Ring length; the plot draws exactly this many samples.</summary>
+    public const int WindowSamples = 4096;
+
+    private readonly MainWindowViewModel parent;
+    private readonly ScopeBandPass filter = new();
+    private readonly ScopeBandPass filterKs2 = new();
+    private readonly short[] scratch = new short[WindowSamples];
+    private int updatePosted;
+    private bool ks2Active;
+    private bool holdsKs2Raw;
+    private bool filterEnabled;
+    private bool paused;
+    private bool showKs1 = true;
+    private bool showKs2 = true;
+    private double gainKs1 = 1;
+    private double gainKs2 = 1;
+
+    /// <summary>Guards both rings and their write indexes.</summary>
+    public object SamplesLock { get; } = new();
+    public short[] Samples { get; } = new short[WindowSamples];
+    public short[] SamplesKs2 { get; } = new short[WindowSamples];
+    /// <summary>Next slot to write, so the oldest sample sits here.</summary>
+    public int WriteIndex { get; private set; }
+    public int WriteIndexKs2 { get; private set; }
+    public bool HasData { get; private set; }
+    public bool HasDataKs2 { get; private set; }
+
+    /// <summary>Raised on the UI thread after new samples or a display setting changed.</summary>
+    public event Action? Updated;
+
+    public ScopeViewModel(MainWindowViewModel parent)
+    {
+        this.parent = parent;
+        parent.RawFrameReceived += OnRawFrame;
+        parent.TaggedRawFrameReceived += OnTaggedRawFrame;
+        parent.PropertyChanged += OnParentPropertyChanged;
+        Ks2Active = parent.Ks2Active;
+    }
+
+    // ---- controls ----
+
+    /// <summary>Display-only 1–10 kHz band-pass on the incoming samples; off = raw samples.</summary>
+    public bool ScopeFilterEnabled
+    {
+        get => filterEnabled;
+        set
+        {
+            lock (SamplesLock)
+            {
+                if (filterEnabled == value) return;
+                filterEnabled = value;
+                // Fresh filter history, so the first filtered samples carry no stale state.
+                filter.Reset();
+                filterKs2.Reset();
+            }
+            Raise(nameof(ScopeFilterEnabled));
+            Raise(nameof(ScopeFilterLabel));
+        }
+    }
+
+    public string ScopeFilterLabel => filterEnabled ? "1–10 kHz filter: ON" : "1–10 kHz filter: OFF";
+
+    /// <summary>Frozen: incoming samples are dropped, the trace stays as it was.</summary>
+    public bool ScopePaused
+    {
+        get => paused;
+        set
+        {
+            if (Set(ref paused, value)) Raise(nameof(ScopePauseLabel));
+        }
+    }
+
+    public string ScopePauseLabel => paused ? "▶ Run" : "❚❚ Pause";
+
+    public double GainKs1
+    {
+        get => gainKs1;
+        set
+        {
+            if (!Set(ref gainKs1, Math.Clamp(value, 1, 50))) return;
+            Raise(nameof(ScopeGain1Label));
+            Updated?.Invoke();
+        }
+    }
+
+    public double GainKs2
+    {
+        get => gainKs2;
+        set
+        {
+            if (!Set(ref gainKs2, Math.Clamp(value, 1, 50))) return;
+            Raise(nameof(ScopeGain2Label));
+            Updated?.Invoke();
+        }
+    }
+
+    public string ScopeGain1Label => $"×{gainKs1:0.#}";
+    public string ScopeGain2Label => $"×{gainKs2:0.#}";
+
+    public bool ShowKs1
+    {
+        get => showKs1;
+        set { if (Set(ref showKs1, value)) Updated?.Invoke(); }
+    }
+
+    public bool ShowKs2
+    {
+        get => showKs2;
+        set { if (Set(ref showKs2, value)) Updated?.Invoke(); }
+    }
+
+    // ---- layout ----
+
+    /// <summary>KS2 on screen: the second trace and its controls show, and the KS2 raw stream is
+    /// held while they do.</summary>
+    public bool Ks2Active
+    {
+        get => ks2Active;
+        private set
+        {
+            if (!Set(ref ks2Active, value)) return;
+            Raise(nameof(IsSingleChannel));
+            Raise(nameof(IsDualChannel));
+            if (value && !holdsKs2Raw) { holdsKs2Raw = true; parent.AcquireKs2Raw(this); }
+            else if (!value && holdsKs2Raw) { holdsKs2Raw = false; parent.ReleaseKs2Raw(this); }
+            // The single layout has no KS1 trace toggle, so a hidden KS1 trace comes back.
+            if (!value) ShowKs1 = true;
+            Updated?.Invoke();
+        }
+    }
+
+    public bool IsSingleChannel => !ks2Active;
+    public bool IsDualChannel => ks2Active;
+
+    private void OnParentPropertyChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == nameof(MainWindowViewModel.Ks2Active))
+            Dispatcher.UIThread.Post(() => Ks2Active = parent.Ks2Active);
+    }
+
+    // ---- feed (parser thread) ----
+
+    private void OnRawFrame(RawFrame f)
+    {
+        if (Append(f.Samples, ks2: false)) PostUpdated();
+    }
+
+    private void OnTaggedRawFrame(byte channel, RawFrame f)
+    {
+        if (channel == 2 && Append(f.Samples, ks2: true)) PostUpdated();
+    }
+
+    /// <summary>Writes one frame into the channel's ring (through the filter when it is on);
+    /// false when paused.</summary>
+    private bool Append(short[] samples, bool ks2)
+    {
+        if (paused) return false;
+        lock (SamplesLock)
+        {
+            var ring = ks2 ? SamplesKs2 : Samples;
+            var at = ks2 ? WriteIndexKs2 : WriteIndex;
+            // Only the newest window matters when a frame is longer than the ring.
+            var src = samples.AsSpan(Math.Max(0, samples.Length - WindowSamples));
+            if (filterEnabled)
+            {
+                var sr = (int)Math.Round(SpectrumEngine.CurrentSampleRateHz);
+                (ks2 ? filterKs2 : filter).Process(src, scratch, sr);
+                src = scratch.AsSpan(0, src.Length);
+            }
+            foreach (var s in src)
+            {
+                ring[at] = s;
+                at = (at + 1) % WindowSamples;
+            }
+            if (ks2) { WriteIndexKs2 = at; HasDataKs2 = true; }
+            else { WriteIndex = at; HasData = true; }
+        }
+        return true;
+    }
+
+    private void PostUpdated()
+    {
+        if (System.Threading.Interlocked.Exchange(ref updatePosted, 1) == 1) return;
+        Dispatcher.UIThread.Post(() =>
+        {
+            System.Threading.Volatile.Write(ref updatePosted, 0);
+            Updated?.Invoke();
+        });
+    }
+
+    public void Dispose()
+    {
+        parent.RawFrameReceived -= OnRawFrame;
+        parent.TaggedRawFrameReceived -= OnTaggedRawFrame;
+        parent.PropertyChanged -= OnParentPropertyChanged;
+        if (holdsKs2Raw) { holdsKs2Raw = false; parent.ReleaseKs2Raw(this); }
+    }
+}
