@@ -514,8 +514,10 @@ public sealed class FirmwareViewModel : ViewModelBase, IDisposable
         SetFwStatusIdle();
     }
 
+    // Posted at the priority await continuations run at (Normal), so every report made before the
+    // flash returns is applied before EndFlashUi, not after it over the result.
     private void OnFwProgress(FwProgress p)
-        => Dispatcher.UIThread.Post(() => ApplyFwProgress(p));
+        => Dispatcher.UIThread.Post(() => ApplyFwProgress(p), DispatcherPriority.Normal);
 
     private void ApplyFwProgress(FwProgress p)
     {
@@ -667,7 +669,7 @@ public sealed class FirmwareViewModel : ViewModelBase, IDisposable
             // unchanged.
             if (total > 0)
                 AppCheckText = $"Downloading… {Mb(done)} / {Mb(total)}";
-        });
+        }, DispatcherPriority.Normal);
 
     private void OpenInstaller()
     {
