@@ -1416,8 +1416,10 @@ public sealed class MainWindowViewModel : ViewModelBase, IDisposable
             if (!IsRemoteWatching)
                 StatusLine = $"[firmware] {line}";
             // The KS2 threshold is read from Channels after ApplySettingsLine has already applied
-            // this line on the parser thread.
-            if (line.StartsWith("ch2.knock_threshold", StringComparison.Ordinal))
+            // this line on the parser thread; the KS1 one the same way.
+            if (line.StartsWith("ch1.knock_threshold", StringComparison.Ordinal))
+                NotifyKnockThresholdFromSettings(Channels.Ks1.KnockThreshold);
+            else if (line.StartsWith("ch2.knock_threshold", StringComparison.Ordinal))
                 NotifyKs2ThresholdFromSettings(Channels.Ks2.KnockThreshold);
             else if (line.StartsWith("ch2.enabled", StringComparison.Ordinal))
             {
