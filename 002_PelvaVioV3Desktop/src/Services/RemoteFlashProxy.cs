@@ -98,7 +98,7 @@ public sealed class RemoteFlashProxy : IDisposable
                 if (link is null)
                 {
                     // With no open link, the command is answered as a read failure.
-                    session.SendFwRespAsync(m.Seq, "read_fail");
+                    session.SendFwRespAsync(m.Seq, "read_fail", null, null);
                     return;
                 }
                 var result = link.Send(m.Cmd, m.Payload, m.TimeoutMs);

@@ -225,7 +225,7 @@ public sealed class RemoteSession : IDisposable
     {
         cts = new CancellationTokenSource();
         ws  = new ClientWebSocket();
-        await ws.ConnectAsync(new Uri("wss://remote-hub.example/ws/remote"), cts.Token).ConfigureAwait(false);
+        await ws.ConnectAsync(new Uri(Environment.GetEnvironmentVariable("PELVAVIO_REMOTE_HUB") ?? "wss://remote-hub.example/ws/remote"), cts.Token).ConfigureAwait(false);
     }
 
     async Task SendJsonAsync(object obj)

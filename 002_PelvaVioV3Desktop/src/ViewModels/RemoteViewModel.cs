@@ -301,6 +301,8 @@ public sealed class RemoteViewModel : ViewModelBase, IDisposable
         });
         s.HelloReceived += h => Post(() =>
         {
+            // A HELLO still queued when the session was ended must not restart the watch.
+            if (!ReferenceEquals(session, s)) return;
             // The first HELLO starts the watch; later ones only re-tune the mirror that is already
             // running.
             if (!peerConnected)
@@ -402,6 +404,9 @@ public sealed class RemoteViewModel : ViewModelBase, IDisposable
         });
         s.Errored += reason => Post(() =>
         {
+            // Stop ends the session, so an error always returns the tab to idle; it runs first so
+            // its "Session ended." does not replace the reason.
+            Stop();
             StatusText = reason switch
             {
                 "no-such-session" => "No active session with that code. Check the code and try again.",
@@ -409,8 +414,6 @@ public sealed class RemoteViewModel : ViewModelBase, IDisposable
                 "bad-join" => "Couldn't join the session (protocol error).",
                 _ => $"Error: {reason}",
             };
-            // Stop ends the session, so an error always returns the tab to idle.
-            Stop();
         });
         s.Closed += () => Post(() =>
         {
