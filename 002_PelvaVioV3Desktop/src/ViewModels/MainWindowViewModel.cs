@@ -999,7 +999,7 @@ public sealed class MainWindowViewModel : ViewModelBase, IDisposable
         Readout.Reset();
         Ks2Readout.Reset();
         StatusBar.Reset();
-        if (listenOnDevice) { listenOnDevice = false; Raise(nameof(ListenOnDevice)); }
+        if (listenOnDevice) { listenOnDevice = false; Raise(nameof(ListenOnDevice)); Raise(nameof(ListenIconBrush)); }
         liveAudio?.Disarm();
         liveAudio?.Stop();
         ClearKs2RawConsumers();
@@ -1042,7 +1042,7 @@ public sealed class MainWindowViewModel : ViewModelBase, IDisposable
         LicenseStatusVisible = false;
         StatusLine = "Entering firmware update mode…";
         // Release the PC audio too.
-        if (listenOnDevice) { listenOnDevice = false; Raise(nameof(ListenOnDevice)); }
+        if (listenOnDevice) { listenOnDevice = false; Raise(nameof(ListenOnDevice)); Raise(nameof(ListenIconBrush)); }
         liveAudio?.Disarm();
         liveAudio?.Stop();
         ClearKs2RawConsumers();
