@@ -157,21 +157,26 @@ public sealed class BoardHost : IDisposable
                         var data = buf.AsSpan(0, (int)n);
                         var reply = board.Mode == BoardMode.App ? board.Feed(data) : bootloader.Feed(data);
                         // A reply after a mode change belonged to the unplugged port.
-                        if (fd == master) WriteAll(fd, reply);
+                        if (fd == master) WriteAll(fd, reply, ReplyPatienceMs);
                     }
                 }
                 if (fd == master && board.Mode == BoardMode.App)
                 {
                     var stream = board.Pump();
                     // Nobody has the port open: like an unread USB endpoint, the data is lost.
-                    if (hostOpen) WriteAll(fd, stream);
+                    if (hostOpen) WriteAll(fd, stream, StreamPatienceMs);
                 }
             }
             if (!hostOpen) Thread.Sleep(10);
         }
     }
 
-    private static void WriteAll(int fd, byte[] data)
+    // A slow reader loses stream data after a moment, as a full board buffer would, but command
+    // replies wait longer so no echo is lost.
+    private const int StreamPatienceMs = 200;
+    private const int ReplyPatienceMs = 3000;
+
+    private static void WriteAll(int fd, byte[] data, int patienceMs)
     {
         int off = 0;
         var sw = Stopwatch.StartNew();
@@ -180,7 +185,7 @@ public sealed class BoardHost : IDisposable
             long n = Native.write(fd, data.AsSpan(off), data.Length - off);
             if (n > 0) { off += (int)n; continue; }
             // The app is not reading fast enough: give it a moment, then drop the rest.
-            if (sw.ElapsedMilliseconds > 200) return;
+            if (sw.ElapsedMilliseconds > patienceMs) return;
             Thread.Sleep(1);
         }
     }

@@ -39,7 +39,7 @@ public class ConnectTests
         Connect(main, host.PortName);
 
         Assert.True(main.IsConnected);
-        Assert.Equal((LicenseState.Licensed, true, 12), (main.LicenseState, main.BoardIsLicensed, main.HwCompat));
+        Assert.Equal((LicenseState.Licensed, true, (int?)board.HwId), (main.LicenseState, main.BoardIsLicensed, main.HwCompat));
         Assert.Equal(("Force Knock Detector V3", "1.4.2", "CONN0001"), (main.DeviceName, main.FirmwareVersion, main.SerialNumber));
         Assert.Equal("● Licensed · CONN0001", main.LicenseStatusText);
 

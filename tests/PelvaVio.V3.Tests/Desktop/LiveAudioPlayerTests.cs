@@ -37,8 +37,8 @@ public class LiveAudioPlayerTests
         var bytes = new byte[8 * 4096];
         device.Provider.Read(bytes, 0, bytes.Length);
         var samples = Enumerable.Range(0, bytes.Length / 4).Select(i => BitConverter.ToSingle(bytes, i * 4)).ToArray();
-        // 1024 pushed samples come out (faded in from zero), then silence.
-        Assert.True(samples[1000] > 0.4f);
+        // 1024 pushed samples come out (faded in from zero, at the default gain 0.7), then silence.
+        Assert.Equal(Math.Tanh(12000 / 32768.0 * 0.7), samples[1000], 4);
         Assert.All(samples[1024..], s => Assert.Equal(0f, s));
     }
 }
