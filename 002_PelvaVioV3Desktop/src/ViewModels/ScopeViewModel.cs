@@ -1,5 +1,4 @@
 using System;
-using System.ComponentModel;
 using Avalonia.Threading;
 using PelvaVio.V3.Core;
 using PelvaVio.V3.Protocol;
@@ -11,18 +10,15 @@ namespace PelvaVio.V3.Desktop.ViewModels;
 /// unwraps from <see cref="WriteIndex"/>. Samples arrive on the parser thread, optionally through
 /// the display-only <see cref="ScopeBandPass"/>; <see cref="Updated"/> fires on the UI thread.
 /// </summary>
-public sealed class ScopeViewModel : ViewModelBase, IDisposable
+public sealed class ScopeViewModel : LivePlotViewModelBase, IDisposable
 {
     /// <summary>Ring length; the plot draws exactly this many samples.</summary>
     public const int WindowSamples = 4096;
 
-    private readonly MainWindowViewModel parent;
     private readonly ScopeBandPass filter = new();
     private readonly ScopeBandPass filterKs2 = new();
     private readonly short[] scratch = new short[WindowSamples];
     private int updatePosted;
-    private bool ks2Active;
-    private bool holdsKs2Raw;
     private bool filterEnabled;
     private bool paused;
     private bool showKs1 = true;
@@ -44,12 +40,11 @@ public sealed class ScopeViewModel : ViewModelBase, IDisposable
     public event Action? Updated;
 
     public ScopeViewModel(MainWindowViewModel parent)
+        : base(parent)
     {
-        this.parent = parent;
         parent.RawFrameReceived += OnRawFrame;
         parent.TaggedRawFrameReceived += OnTaggedRawFrame;
-        parent.PropertyChanged += OnParentPropertyChanged;
-        Ks2Active = parent.Ks2Active;
+        FollowKs2();
     }
 
     // ---- controls ----
@@ -126,31 +121,12 @@ public sealed class ScopeViewModel : ViewModelBase, IDisposable
 
     // ---- layout ----
 
-    /// <summary>KS2 on screen: the second trace and its controls show, and the KS2 raw stream is
-    /// held while they do.</summary>
-    public bool Ks2Active
+    /// <summary>The second trace and its controls show with KS2.</summary>
+    protected override void OnKs2ActiveChanged(bool active)
     {
-        get => ks2Active;
-        private set
-        {
-            if (!Set(ref ks2Active, value)) return;
-            Raise(nameof(IsSingleChannel));
-            Raise(nameof(IsDualChannel));
-            if (value && !holdsKs2Raw) { holdsKs2Raw = true; parent.AcquireKs2Raw(this); }
-            else if (!value && holdsKs2Raw) { holdsKs2Raw = false; parent.ReleaseKs2Raw(this); }
-            // The single layout has no KS1 trace toggle, so a hidden KS1 trace comes back.
-            if (!value) ShowKs1 = true;
-            Updated?.Invoke();
-        }
-    }
-
-    public bool IsSingleChannel => !ks2Active;
-    public bool IsDualChannel => ks2Active;
-
-    private void OnParentPropertyChanged(object? sender, PropertyChangedEventArgs e)
-    {
-        if (e.PropertyName == nameof(MainWindowViewModel.Ks2Active))
-            Dispatcher.UIThread.Post(() => Ks2Active = parent.Ks2Active);
+        // The single layout has no KS1 trace toggle, so a hidden KS1 trace comes back.
+        if (!active) ShowKs1 = true;
+        Updated?.Invoke();
     }
 
     // ---- feed (parser thread) ----
@@ -207,7 +183,6 @@ public sealed class ScopeViewModel : ViewModelBase, IDisposable
     {
         parent.RawFrameReceived -= OnRawFrame;
         parent.TaggedRawFrameReceived -= OnTaggedRawFrame;
-        parent.PropertyChanged -= OnParentPropertyChanged;
-        if (holdsKs2Raw) { holdsKs2Raw = false; parent.ReleaseKs2Raw(this); }
+        StopFollowingKs2();
     }
 }

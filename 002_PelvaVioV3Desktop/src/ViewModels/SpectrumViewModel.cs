@@ -1,5 +1,4 @@
 using System;
-using System.ComponentModel;
 using System.Diagnostics;
 using Avalonia.Threading;
 using PelvaVio.V3.Core;
@@ -13,13 +12,12 @@ namespace PelvaVio.V3.Desktop.ViewModels;
 /// parser thread; the plot is told through <see cref="Updated"/> on the UI thread. Replay: rows
 /// come from the replay view model through <see cref="PushReplayRow"/>.
 /// </summary>
-public sealed class SpectrumViewModel : ViewModelBase, IDisposable
+public sealed class SpectrumViewModel : LivePlotViewModelBase, IDisposable
 {
     /// <summary>A dragged band goes to the board at most once per interval (the board rewrites
     /// its settings on every set-band).</summary>
     private const int BandFlushIntervalMs = 100;
 
-    private readonly MainWindowViewModel parent;
     private readonly bool replay;
     private readonly SpectrumEngine engine = new();
     private readonly SpectrumEngine engineKs2 = new();
@@ -29,8 +27,6 @@ public sealed class SpectrumViewModel : ViewModelBase, IDisposable
     private readonly DispatcherTimer bandFlushTimer;
     private (int Low, int High)? pendingBand;
     private int updatePosted;
-    private bool ks2Active;
-    private bool holdsKs2Raw;
     private int bandLowHz;
     private int bandHighHz;
     private double dbRange;
@@ -55,8 +51,8 @@ public sealed class SpectrumViewModel : ViewModelBase, IDisposable
     public event Action? Updated;
 
     public SpectrumViewModel(MainWindowViewModel parent, bool replay = false)
+        : base(parent)
     {
-        this.parent = parent;
         this.replay = replay;
         bandLowHz = parent.BandLowHz;
         bandHighHz = parent.BandHighHz;
@@ -69,8 +65,7 @@ public sealed class SpectrumViewModel : ViewModelBase, IDisposable
         parent.DetectionFrameReceived += OnDetectionFrame;
         parent.TaggedDetectionFrameReceived += OnTaggedDetectionFrame;
         parent.BandChanged += OnBandChanged;
-        parent.PropertyChanged += OnParentPropertyChanged;
-        Ks2Active = parent.Ks2Active;
+        FollowKs2();
         bandFlushTimer.Start();
     }
 
@@ -149,31 +144,6 @@ public sealed class SpectrumViewModel : ViewModelBase, IDisposable
     public double DbAxisFloor => -dbRange;
     public string SpectrumDbRangeLabel => $"{dbRange:0} dB";
     public string SpectrumDbRangeInfo => $"axis {DbAxisFloor:0}…0 dB · weaker peaks read \"weak\"";
-
-    // ---- layout ----
-
-    /// <summary>KS2 shown: both plots side by side, and the KS2 raw stream is held.</summary>
-    private bool Ks2Active
-    {
-        get => ks2Active;
-        set
-        {
-            if (!Set(ref ks2Active, value)) return;
-            Raise(nameof(IsSingleChannel));
-            Raise(nameof(IsDualChannel));
-            if (value && !holdsKs2Raw) { holdsKs2Raw = true; parent.AcquireKs2Raw(this); }
-            else if (!value && holdsKs2Raw) { holdsKs2Raw = false; parent.ReleaseKs2Raw(this); }
-        }
-    }
-
-    public bool IsSingleChannel => !ks2Active;
-    public bool IsDualChannel => ks2Active;
-
-    private void OnParentPropertyChanged(object? sender, PropertyChangedEventArgs e)
-    {
-        if (e.PropertyName == nameof(MainWindowViewModel.Ks2Active))
-            Dispatcher.UIThread.Post(() => Ks2Active = parent.Ks2Active);
-    }
 
     // ---- live feed (parser thread) ----
 
@@ -274,7 +244,6 @@ public sealed class SpectrumViewModel : ViewModelBase, IDisposable
         parent.DetectionFrameReceived -= OnDetectionFrame;
         parent.TaggedDetectionFrameReceived -= OnTaggedDetectionFrame;
         parent.BandChanged -= OnBandChanged;
-        parent.PropertyChanged -= OnParentPropertyChanged;
-        if (holdsKs2Raw) { holdsKs2Raw = false; parent.ReleaseKs2Raw(this); }
+        StopFollowingKs2();
     }
 }

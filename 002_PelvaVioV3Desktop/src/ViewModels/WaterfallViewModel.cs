@@ -1,5 +1,4 @@
 using System;
-using System.ComponentModel;
 using Avalonia.Threading;
 using PelvaVio.V3.Core;
 using PelvaVio.V3.Protocol;
@@ -12,7 +11,7 @@ namespace PelvaVio.V3.Desktop.ViewModels;
 /// row Head-1 is the newest. Live rows come from the parent's RAW frames; replay rows from
 /// <see cref="PushReplayRow"/>.
 /// </summary>
-public sealed class WaterfallViewModel : ViewModelBase, IDisposable
+public sealed class WaterfallViewModel : LivePlotViewModelBase, IDisposable
 {
     /// <summary>History depth; the plot's bitmap is this many rows high.</summary>
     public const int RowCount = 256;
@@ -22,13 +21,10 @@ public sealed class WaterfallViewModel : ViewModelBase, IDisposable
     private const double ColourSpanDb = 70;
     private const float SilenceDb = -200f;
 
-    private readonly MainWindowViewModel parent;
     private readonly bool replay;
     private readonly SpectrumEngine engine = new();
     private readonly SpectrumEngine engineKs2 = new();
     private int updatePosted;
-    private bool ks2Active;
-    private bool holdsKs2Raw;
     private int bandLowHz;
     private int bandHighHz;
     private double intensity = 50;
@@ -44,8 +40,8 @@ public sealed class WaterfallViewModel : ViewModelBase, IDisposable
     public event Action? Updated;
 
     public WaterfallViewModel(MainWindowViewModel parent, bool replay = false)
+        : base(parent)
     {
-        this.parent = parent;
         this.replay = replay;
         bandLowHz = parent.BandLowHz;
         bandHighHz = parent.BandHighHz;
@@ -53,8 +49,7 @@ public sealed class WaterfallViewModel : ViewModelBase, IDisposable
         parent.RawFrameReceived += OnRawFrame;
         parent.TaggedRawFrameReceived += OnTaggedRawFrame;
         parent.BandChanged += OnBandChanged;
-        parent.PropertyChanged += OnParentPropertyChanged;
-        Ks2Active = parent.Ks2Active;
+        FollowKs2();
     }
 
     private static float[][] NewRows()
@@ -119,30 +114,6 @@ public sealed class WaterfallViewModel : ViewModelBase, IDisposable
     public double CeilDb => -0.6 * intensity;
     /// <summary>dB mapped to the darkest colour.</summary>
     public double FloorDb => CeilDb - ColourSpanDb;
-
-    // ---- layout ----
-
-    private bool Ks2Active
-    {
-        get => ks2Active;
-        set
-        {
-            if (!Set(ref ks2Active, value)) return;
-            Raise(nameof(IsSingleChannel));
-            Raise(nameof(IsDualChannel));
-            if (value && !holdsKs2Raw) { holdsKs2Raw = true; parent.AcquireKs2Raw(this); }
-            else if (!value && holdsKs2Raw) { holdsKs2Raw = false; parent.ReleaseKs2Raw(this); }
-        }
-    }
-
-    public bool IsSingleChannel => !ks2Active;
-    public bool IsDualChannel => ks2Active;
-
-    private void OnParentPropertyChanged(object? sender, PropertyChangedEventArgs e)
-    {
-        if (e.PropertyName == nameof(MainWindowViewModel.Ks2Active))
-            Dispatcher.UIThread.Post(() => Ks2Active = parent.Ks2Active);
-    }
 
     // ---- rows ----
 
@@ -217,7 +188,6 @@ public sealed class WaterfallViewModel : ViewModelBase, IDisposable
         parent.RawFrameReceived -= OnRawFrame;
         parent.TaggedRawFrameReceived -= OnTaggedRawFrame;
         parent.BandChanged -= OnBandChanged;
-        parent.PropertyChanged -= OnParentPropertyChanged;
-        if (holdsKs2Raw) { holdsKs2Raw = false; parent.ReleaseKs2Raw(this); }
+        StopFollowingKs2();
     }
 }
