@@ -41,6 +41,13 @@ public sealed class WaveOutEvent : IDisposable
 
     private void Pump(IWaveProvider provider)
     {
+        try { PumpToFile(provider); }
+        catch (Exception e) { Console.Error.WriteLine($"audio stand-in stopped: {e.Message}"); }
+        finally { PlaybackState = PlaybackState.Stopped; }
+    }
+
+    private void PumpToFile(IWaveProvider provider)
+    {
         var format = provider.WaveFormat;
         var path = Environment.GetEnvironmentVariable("PELVAVIO_AUDIO_WAV");
         using var writer = string.IsNullOrEmpty(path) ? null : new WaveFileWriter(path, format);

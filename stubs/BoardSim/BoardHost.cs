@@ -21,7 +21,7 @@ public sealed class BoardHost : IDisposable
     private readonly BootloaderSim bootloader;
     private readonly string? byIdDir;
     private readonly bool createdByIdDir;
-    private readonly object gate = new();
+    private readonly object gate;
     private readonly Thread thread;
     private volatile bool disposed;
     private int master = -1;
@@ -33,6 +33,7 @@ public sealed class BoardHost : IDisposable
     {
         this.board = board;
         this.byIdDir = byIdDir;
+        gate = board.Sync;
         bootloader = new BootloaderSim(board);
         if (byIdDir is not null && !Directory.Exists(byIdDir))
         {

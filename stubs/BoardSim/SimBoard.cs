@@ -70,6 +70,10 @@ public sealed class SimBoard
     /// <summary>The board's 96-bit unique id in hex (derived from the serial).</summary>
     public string UidHex => Convert.ToHexString(SHA256.HashData(Encoding.ASCII.GetBytes(Serial)).AsSpan(0, 12));
 
+    /// <summary>Held by the host while it feeds or pumps the board, and by a mode change, so a reset
+    /// never interleaves with traffic.</summary>
+    internal object Sync { get; } = new();
+
     /// <summary>Raised whenever <see cref="Mode"/> is set to a new value.</summary>
     public event Action<BoardMode>? ModeChanged;
 
@@ -80,14 +84,17 @@ public sealed class SimBoard
         get => mode;
         set
         {
-            if (mode == value) return;
-            mode = value;
-            streaming = false;
-            lineBuf.Clear();
-            for (int i = 0; i < Channels.Length; i++) Channels[i].CopySettingsFrom(saved[i]);
-            Channels[0].RawOn = true;
-            Channels[1].RawOn = false;
-            ModeChanged?.Invoke(value);
+            lock (Sync)
+            {
+                if (mode == value) return;
+                mode = value;
+                streaming = false;
+                lineBuf.Clear();
+                for (int i = 0; i < Channels.Length; i++) Channels[i].CopySettingsFrom(saved[i]);
+                Channels[0].RawOn = true;
+                Channels[1].RawOn = false;
+                ModeChanged?.Invoke(value);
+            }
         }
     }
 

@@ -18,7 +18,6 @@ public sealed class ScopeViewModel : LivePlotViewModelBase, IDisposable
     private readonly ScopeBandPass filter = new();
     private readonly ScopeBandPass filterKs2 = new();
     private readonly short[] scratch = new short[WindowSamples];
-    private int updatePosted;
     private bool filterEnabled;
     private bool paused;
     private bool showKs1 = true;
@@ -36,8 +35,6 @@ public sealed class ScopeViewModel : LivePlotViewModelBase, IDisposable
     public bool HasData { get; private set; }
     public bool HasDataKs2 { get; private set; }
 
-    /// <summary>Raised on the UI thread after new samples or a display setting changed.</summary>
-    public event Action? Updated;
 
     public ScopeViewModel(MainWindowViewModel parent)
         : base(parent)
@@ -89,7 +86,7 @@ public sealed class ScopeViewModel : LivePlotViewModelBase, IDisposable
         {
             if (!Set(ref gainKs1, Math.Clamp(value, 1, 50))) return;
             Raise(nameof(ScopeGain1Label));
-            Updated?.Invoke();
+            RaiseUpdated();
         }
     }
 
@@ -100,7 +97,7 @@ public sealed class ScopeViewModel : LivePlotViewModelBase, IDisposable
         {
             if (!Set(ref gainKs2, Math.Clamp(value, 1, 50))) return;
             Raise(nameof(ScopeGain2Label));
-            Updated?.Invoke();
+            RaiseUpdated();
         }
     }
 
@@ -110,13 +107,13 @@ public sealed class ScopeViewModel : LivePlotViewModelBase, IDisposable
     public bool ShowKs1
     {
         get => showKs1;
-        set { if (Set(ref showKs1, value)) Updated?.Invoke(); }
+        set { if (Set(ref showKs1, value)) RaiseUpdated(); }
     }
 
     public bool ShowKs2
     {
         get => showKs2;
-        set { if (Set(ref showKs2, value)) Updated?.Invoke(); }
+        set { if (Set(ref showKs2, value)) RaiseUpdated(); }
     }
 
     // ---- layout ----
@@ -126,7 +123,7 @@ public sealed class ScopeViewModel : LivePlotViewModelBase, IDisposable
     {
         // The single layout has no KS1 trace toggle, so a hidden KS1 trace comes back.
         if (!active) ShowKs1 = true;
-        Updated?.Invoke();
+        RaiseUpdated();
     }
 
     // ---- feed (parser thread) ----
@@ -169,15 +166,6 @@ public sealed class ScopeViewModel : LivePlotViewModelBase, IDisposable
         return true;
     }
 
-    private void PostUpdated()
-    {
-        if (System.Threading.Interlocked.Exchange(ref updatePosted, 1) == 1) return;
-        Dispatcher.UIThread.Post(() =>
-        {
-            System.Threading.Volatile.Write(ref updatePosted, 0);
-            Updated?.Invoke();
-        });
-    }
 
     public void Dispose()
     {

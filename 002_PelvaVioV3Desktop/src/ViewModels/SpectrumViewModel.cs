@@ -26,7 +26,6 @@ public sealed class SpectrumViewModel : LivePlotViewModelBase, IDisposable
     private readonly Stopwatch clock = Stopwatch.StartNew();
     private readonly DispatcherTimer bandFlushTimer;
     private (int Low, int High)? pendingBand;
-    private int updatePosted;
     private int bandLowHz;
     private int bandHighHz;
     private double dbRange;
@@ -47,8 +46,6 @@ public sealed class SpectrumViewModel : LivePlotViewModelBase, IDisposable
 
     public bool IsReplay => replay;
 
-    /// <summary>Raised on the UI thread when the buffers or the band changed.</summary>
-    public event Action? Updated;
 
     public SpectrumViewModel(MainWindowViewModel parent, bool replay = false)
         : base(parent)
@@ -102,7 +99,7 @@ public sealed class SpectrumViewModel : LivePlotViewModelBase, IDisposable
     {
         bool lowChanged = Set(ref bandLowHz, low, nameof(BandLowHz));
         bool highChanged = Set(ref bandHighHz, high, nameof(BandHighHz));
-        if (lowChanged || highChanged) Updated?.Invoke();
+        if (lowChanged || highChanged) RaiseUpdated();
     }
 
     private void FlushBand()
@@ -111,6 +108,8 @@ public sealed class SpectrumViewModel : LivePlotViewModelBase, IDisposable
         if (pendingBand is not { } b) return;
         pendingBand = null;
         parent.RequestSetBand(b.Low, b.High);
+        // A band the parent did not take (licence gate, invalid) does not stay shown.
+        if ((parent.BandLowHz, parent.BandHighHz) != b) ApplyBand(parent.BandLowHz, parent.BandHighHz);
     }
 
     private void OnBandChanged(int low, int high)
@@ -124,8 +123,8 @@ public sealed class SpectrumViewModel : LivePlotViewModelBase, IDisposable
 
     // ---- dB range ----
 
-    /// <summary>Span of the dB axis below 0 dB (slider 30..140); the axis floor is its negative and
-    /// also becomes the parent's weak-readout floor.</summary>
+    /// <summary>Span of the dB axis below 0 dB (slider 30..140); the axis floor is its negative and,
+    /// on the live screen, also becomes the parent's weak-readout floor.</summary>
     public double SpectrumDbRange
     {
         get => dbRange;
@@ -136,8 +135,8 @@ public sealed class SpectrumViewModel : LivePlotViewModelBase, IDisposable
             Raise(nameof(DbAxisFloor));
             Raise(nameof(SpectrumDbRangeLabel));
             Raise(nameof(SpectrumDbRangeInfo));
-            parent.RequestSetDbFloor(DbAxisFloor);
-            Updated?.Invoke();
+            if (!replay) parent.RequestSetDbFloor(DbAxisFloor);
+            RaiseUpdated();
         }
     }
 
@@ -189,16 +188,6 @@ public sealed class SpectrumViewModel : LivePlotViewModelBase, IDisposable
         return dst;
     }
 
-    /// <summary>One pending post at a time, so a burst of frames costs one repaint.</summary>
-    private void PostUpdated()
-    {
-        if (System.Threading.Interlocked.Exchange(ref updatePosted, 1) == 1) return;
-        Dispatcher.UIThread.Post(() =>
-        {
-            System.Threading.Volatile.Write(ref updatePosted, 0);
-            Updated?.Invoke();
-        });
-    }
 
     // ---- replay feed (UI thread) ----
 
@@ -217,7 +206,7 @@ public sealed class SpectrumViewModel : LivePlotViewModelBase, IDisposable
                 if (dbRow[i] > dbRow[top]) top = i;
             PeakFreqHz = dbRow.Length > 1 ? (float)SpectrumEngine.BinToHz(top) : 0f;
         }
-        Updated?.Invoke();
+        RaiseUpdated();
     }
 
     /// <summary>Empties the replay trace and its peak hold (after a seek reset).</summary>
@@ -230,7 +219,7 @@ public sealed class SpectrumViewModel : LivePlotViewModelBase, IDisposable
             peakHold.Reset();
             PeakFreqHz = 0f;
         }
-        Updated?.Invoke();
+        RaiseUpdated();
     }
 
     public void Dispose()

@@ -24,7 +24,6 @@ public sealed class WaterfallViewModel : LivePlotViewModelBase, IDisposable
     private readonly bool replay;
     private readonly SpectrumEngine engine = new();
     private readonly SpectrumEngine engineKs2 = new();
-    private int updatePosted;
     private int bandLowHz;
     private int bandHighHz;
     private double intensity = 50;
@@ -36,8 +35,6 @@ public sealed class WaterfallViewModel : LivePlotViewModelBase, IDisposable
     public int Head { get; private set; }
     public int HeadKs2 { get; private set; }
 
-    /// <summary>Raised on the UI thread when rows, band or colour window changed.</summary>
-    public event Action? Updated;
 
     public WaterfallViewModel(MainWindowViewModel parent, bool replay = false)
         : base(parent)
@@ -70,13 +67,13 @@ public sealed class WaterfallViewModel : LivePlotViewModelBase, IDisposable
     public int BandLowHz
     {
         get => bandLowHz;
-        set { if (Set(ref bandLowHz, value)) Updated?.Invoke(); }
+        set { if (Set(ref bandLowHz, value)) RaiseUpdated(); }
     }
 
     public int BandHighHz
     {
         get => bandHighHz;
-        set { if (Set(ref bandHighHz, value)) Updated?.Invoke(); }
+        set { if (Set(ref bandHighHz, value)) RaiseUpdated(); }
     }
 
     public int BandLowHzKs2 => parent.Channels.Ks2.BandLowHz;
@@ -104,7 +101,7 @@ public sealed class WaterfallViewModel : LivePlotViewModelBase, IDisposable
             Raise(nameof(IntensityLabel));
             Raise(nameof(CeilDb));
             Raise(nameof(FloorDb));
-            Updated?.Invoke();
+            RaiseUpdated();
         }
     }
 
@@ -150,15 +147,6 @@ public sealed class WaterfallViewModel : LivePlotViewModelBase, IDisposable
         if (n < RowBins) Array.Fill(rows[at], SilenceDb, n, RowBins - n);
     }
 
-    private void PostUpdated()
-    {
-        if (System.Threading.Interlocked.Exchange(ref updatePosted, 1) == 1) return;
-        Dispatcher.UIThread.Post(() =>
-        {
-            System.Threading.Volatile.Write(ref updatePosted, 0);
-            Updated?.Invoke();
-        });
-    }
 
     /// <summary>One dB row from the recording becomes the newest KS1 row.</summary>
     public void PushReplayRow(float[] dbRow)
@@ -168,7 +156,7 @@ public sealed class WaterfallViewModel : LivePlotViewModelBase, IDisposable
             WriteRow(RowsBuffer, Head, dbRow);
             Head = (Head + 1) % RowCount;
         }
-        Updated?.Invoke();
+        RaiseUpdated();
     }
 
     /// <summary>Back to an empty history (after a seek reset, before its prefill).</summary>
@@ -179,7 +167,7 @@ public sealed class WaterfallViewModel : LivePlotViewModelBase, IDisposable
             foreach (var row in RowsBuffer) Array.Fill(row, SilenceDb);
             Head = 0;
         }
-        Updated?.Invoke();
+        RaiseUpdated();
     }
 
     public void Dispose()
