@@ -45,7 +45,7 @@ public sealed class KdLogTests : IDisposable
         var h = KdLogReader.ReadHeader(path);
         Assert.InRange(h.StartUnixMs, before - 1000, before + 1000);
         Assert.InRange(h.DurationMs, 30u, 5000u);
-        Assert.Equal(1u, h.EventCount); // one frame carried the knock flag
+        Assert.Equal(1u, h.EventCount); // the board's event count rose once (4 to 5)
         Assert.Equal((512, "SIM0042", "3.2.1", 44113u, 15.5f, 5000, 8000),
             (h.BinCount, h.Serial, h.Firmware, h.SampleRateHz, h.Threshold, h.BandLowHz, h.BandHighHz));
 
