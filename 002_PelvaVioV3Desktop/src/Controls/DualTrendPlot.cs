@@ -317,7 +317,7 @@ public sealed class DualTrendPlot : Control
             if (abs > xMax) continue;
             var x = XOf(abs);
             ctx.DrawLine(GridPen, new Point(x, plot.Y), new Point(x, plot.Bottom));
-            var label = new FormattedText(secsAgo < 0.5 ? "now" : "-" + FormatSec(secsAgo), CultureInfo.InvariantCulture, FlowDirection.LeftToRight, LabelTypeface, 10, LabelBrush);
+            var label = new FormattedText(secsAgo < xStep / 2 ? "now" : "-" + FormatSec(secsAgo), CultureInfo.InvariantCulture, FlowDirection.LeftToRight, LabelTypeface, 10, LabelBrush);
             ctx.DrawText(label, new Point(x - label.Width / 2, plot.Bottom + 5));
             // Stops an endless loop if the step were ever non-positive.
             if (sampleStep <= 0) break;
@@ -378,9 +378,10 @@ public sealed class DualTrendPlot : Control
         return (norm <= 1 ? 1 : norm <= 2 ? 2 : norm <= 5 ? 5 : 10) * mag;
     }
 
+    // One decimal at every size, so half-step grid lines (e.g. 10.5) keep their own label.
     private static string FormatValue(double v) =>
-        v >= 100 ? v.ToString("0") :
-        v >= 10 ? v.ToString("0") :
+        v >= 100 ? v.ToString("0.#") :
+        v >= 10 ? v.ToString("0.#") :
         v.ToString("0.#");
 
     /// <summary>

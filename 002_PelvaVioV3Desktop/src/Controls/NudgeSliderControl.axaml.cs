@@ -123,8 +123,10 @@ public partial class NudgeSliderControl : UserControl
         else if (e.Property == MinimumProperty || e.Property == MaximumProperty
             || e.Property == TickFrequencyProperty || e.Property == IsLogarithmicProperty)
         {
-            ApplySliderRange();
+            // The new range can clamp the slider's old position; inside the guard that clamp does
+            // not overwrite Value.
             syncing = true;
+            ApplySliderRange();
             slider.Value = ValueToSliderPos(Value);
             syncing = false;
         }

@@ -214,7 +214,7 @@ public sealed class SpectrumPlot : Control
         if (fMax > Nyquist) { double w = fMax - fMin; fMax = Nyquist; fMin = Math.Max(0, Nyquist - w); }
         // dB: top up to 6 dB, bottom down to −200 dB.
         if (dbTop > 6.0) { double h = dbTop - dbBottom; dbTop = 6.0; dbBottom = dbTop - h; }
-        if (dbBottom < -200.0) { double h = dbTop - dbBottom; dbBottom = -200.0; dbTop = dbBottom + h; }
+        if (dbBottom < -200.0) { double h = dbTop - dbBottom; dbBottom = -200.0; dbTop = Math.Min(6.0, dbBottom + h); }
     }
 
     // ===================== render =====================
@@ -352,9 +352,9 @@ public sealed class SpectrumPlot : Control
     {
         if (peakFreqHz <= 0) return;
         var x = hzToX(peakFreqHz);
-        // The marker is checked against the visible window because hzToX clamps. Without this
-        // check, an off-screen peak would draw on the border.
-        if (x < left || x > right) return; // outside the visible window — don't draw a stray mark
+        // hzToX clamps, so a peak outside the visible window lands on the border; a mark on or past
+        // the border is not drawn.
+        if (x <= left || x >= right) return; // outside the visible window — don't draw a stray mark
         ctx.DrawLine(pen, new Point(x, top), new Point(x, bottom));
 
         // label "<freq> Hz" at the top of the plot, centred on the line.
@@ -371,8 +371,8 @@ public sealed class SpectrumPlot : Control
         var tly = top + 4;
         // The label is centred on the marker line but kept 2 px inside the plot edges. With a 400
         // px plot starting at 46 and a 60 px label, a peak at x = 60 gives tlx = 48 rather than
-        // 30.
-        var tlx = Math.Clamp(x - w / 2, left + 2, right - 2 - w);
+        // 30. A plot narrower than the label keeps it at the left edge.
+        var tlx = Math.Max(left + 2, Math.Min(x - w / 2, right - 2 - w));
         ctx.FillRectangle(PeakLabelBackBrush, new Rect(tlx, tly, w, txt.Height + tpad * 2), 2);
         // The text origin is inset by the same padding used to size the backing box, so the label
         // sits centred inside its rounded rectangle.

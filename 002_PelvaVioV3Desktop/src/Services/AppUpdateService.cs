@@ -126,7 +126,8 @@ public sealed class AppUpdateService
         var buf = new byte[64 * 1024];
         long got = 0;
         int n;
-        while ((n = stream.Read(buf, 0, buf.Length)) > 0)
+        // The read takes the token, so a cancel also ends a read that a stalled server blocks.
+        while ((n = stream.ReadAsync(buf, ct).AsTask().GetAwaiter().GetResult()) > 0)
         {
             ct.ThrowIfCancellationRequested();
             ms.Write(buf, 0, n);

@@ -169,7 +169,9 @@ public sealed class FirmwareUpdateService
             {
                 raw = DownloadAndVerify(manifest, ct);
             }
-            catch (OperationCanceledException)
+            // Only the user's cancel ends the update; a client timeout is a failed download and
+            // the next candidate is tried.
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
                 return Fail("Update canceled", "Download canceled.", false);
             }
@@ -521,10 +523,9 @@ public sealed class FirmwareUpdateService
         var buf = new byte[64 * 1024];
         long done = 0;
         int n;
-        while ((n = stream.Read(buf, 0, buf.Length)) > 0)
+        // The read takes the token, so a cancel also ends a read that a stalled server blocks.
+        while ((n = stream.ReadAsync(buf, ct).AsTask().GetAwaiter().GetResult()) > 0)
         {
-            // Cancellation is checked only between 64 KiB chunks, so a blocked read is ended by
-            // the client timeout, not by this check.
             ct.ThrowIfCancellationRequested();
             ms.Write(buf, 0, n);
             done += n;

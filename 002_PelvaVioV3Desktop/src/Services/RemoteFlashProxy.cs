@@ -21,6 +21,7 @@ public sealed class RemoteFlashProxy : IDisposable
     private readonly RemoteSession session;
     private BootloaderSerialLink? blLink;
     private readonly object gate = new();
+    private bool disposed;
 
     public RemoteFlashProxy(MainWindowViewModel main, RemoteSession session)
     {
@@ -75,8 +76,14 @@ public sealed class RemoteFlashProxy : IDisposable
             }
 
             // The link is published under the gate only after the handshake succeeds, so commands
-            // either see no link or a ready one.
-            lock (gate) { blLink = link; }
+            // either see no link or a ready one. It replaces (and releases) an earlier link; a
+            // proxy disposed meanwhile releases it at once.
+            lock (gate)
+            {
+                blLink?.Dispose();
+                blLink = disposed ? null : link;
+                if (disposed) link.Dispose();
+            }
             session.SendFwReadyAsync(m.ReqId, true, target.PortName, null);
         }
         catch (Exception ex)
@@ -232,6 +239,7 @@ public sealed class RemoteFlashProxy : IDisposable
         session.FwCmdReceived -= OnFwCmd;
         session.FwEndReceived -= OnFwEnd;
         session.FwAbortReceived -= OnFwAbort;
+        lock (gate) disposed = true;
         CloseLink();
     }
 }

@@ -251,6 +251,9 @@ public sealed class RemoteSession : IDisposable
         var token  = cts?.Token ?? CancellationToken.None;
         var buffer = new byte[65536];
         var text   = new StringBuilder();
+        // One decoder across a message's fragments keeps a character split between them whole.
+        var utf8   = Encoding.UTF8.GetDecoder();
+        var chars  = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
         try
         {
             while (w != null && w.State == WebSocketState.Open && !token.IsCancellationRequested)
@@ -266,8 +269,9 @@ public sealed class RemoteSession : IDisposable
                 {
                     rr = await w.ReceiveAsync(buffer, token).ConfigureAwait(false);
                     mt = rr.MessageType;
-                    if (mt == WebSocketMessageType.Close) { Closed?.Invoke(); return; }
-                    if (mt == WebSocketMessageType.Text) text.Append(Encoding.UTF8.GetString(buffer, 0, rr.Count));
+                    // A close ends the loop; the finally block raises Closed once.
+                    if (mt == WebSocketMessageType.Close) return;
+                    if (mt == WebSocketMessageType.Text) text.Append(chars, 0, utf8.GetChars(buffer, 0, rr.Count, chars, 0, rr.EndOfMessage));
                     else                                 binary.Write(buffer, 0, rr.Count);
                 }
                 while (!rr.EndOfMessage);

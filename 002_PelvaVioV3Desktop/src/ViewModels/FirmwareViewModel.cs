@@ -292,6 +292,8 @@ public sealed class FirmwareViewModel : ViewModelBase, IDisposable
         availableManifest = null;
 
         cts = new CancellationTokenSource();
+        // IsBusy refreshed the gates before the source existed; Cancel is offered now.
+        RaiseCommands();
         try
         {
             FwCheckResult result = await fwService.CheckAsync(cts.Token);
@@ -636,6 +638,7 @@ public sealed class FirmwareViewModel : ViewModelBase, IDisposable
         // Shared with CancelCommand so the user can stop the download; it is cleared before
         // disposal in the finally block.
         cts = localCts;
+        RaiseCommands();
         try
         {
             AppDownloadResult result = await appService.DownloadAsync(availableApp, localCts.Token);

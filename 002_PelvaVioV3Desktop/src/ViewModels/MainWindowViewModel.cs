@@ -947,9 +947,9 @@ public sealed class MainWindowViewModel : ViewModelBase, IDisposable
         // because it is one of the gate-allowed verbs.
         if (!LicenseGateBlocks)
         {
-            // This write has no try/catch, unlike the band push below, so a failure here
-            // propagates out of Connect after IsConnected is already true.
-            transport.Write(V3Commands.StreamOn());
+            // A board that cannot take stream-on is gone: the half-opened session is torn down.
+            try { transport.Write(V3Commands.StreamOn()); }
+            catch { Disconnect(); return; }
             // Push the CURRENT band (defaults 5/8 kHz, or whatever the user
             // dialled in).
             try { transport.Write(V3Commands.SetBand(BandLowHz, BandHighHz)); }
@@ -1232,15 +1232,17 @@ public sealed class MainWindowViewModel : ViewModelBase, IDisposable
     /// </summary>
     private static string? TryVersionSniff(UsbCdcTransport t)
     {
-        // Unlike SendAndReadValue, write and read exceptions are not caught here, so a failure
-        // propagates out of Connect after the port has already been opened.
-        t.Write(V3Commands.Version());
+        // As in SendAndReadValue, a failed write or read (e.g. the board unplugged) returns null,
+        // so Connect closes the port it has opened.
+        try { t.Write(V3Commands.Version()); } catch { return null; }
         var deadline = DateTime.UtcNow.AddMilliseconds(VersionSniffWindowMs);
         var buf = new byte[1024];
         var lineBuf = new StringBuilder();
         while (DateTime.UtcNow < deadline)
         {
-            var n = t.Read(buf, readTimeoutMs: 50);
+            int n;
+            try { n = t.Read(buf, readTimeoutMs: 50); }
+            catch { return null; }
             for (var i = 0; i < n; i++)
             {
                 var b = buf[i];
@@ -1272,10 +1274,16 @@ public sealed class MainWindowViewModel : ViewModelBase, IDisposable
         while (transport is { } t && !ct.IsCancellationRequested)
         {
             int n;
-            // Any read failure ends the reader thread for good. Nothing here restarts it, so a new
-            // session needs a fresh Connect.
+            // Any read failure (e.g. the board unplugged) ends the reader thread and, unless the
+            // session already moved on, disconnects it; a new session needs a fresh Connect. The
+            // dead port is released first, as Disconnect's stream-off write to it would never drain
+            // and its Dispose would then wait for it forever.
             try { n = t.Read(buf, readTimeoutMs: 50); }
-            catch { break; }
+            catch
+            {
+                Dispatcher.UIThread.Post(() => { if (ReferenceEquals(transport, t)) { transport = null; t.Dispose(); Disconnect(); } });
+                break;
+            }
             if (n > 0)
             {
                 // Parsing happens before the sink sees the bytes, so parser events for this chunk

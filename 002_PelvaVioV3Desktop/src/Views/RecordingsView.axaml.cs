@@ -80,7 +80,8 @@ namespace PelvaVio.V3.Desktop.Views
                 await using var dst = await file.OpenWriteAsync();
                 await src.CopyToAsync(dst);
             }
-            catch { /* cancelled / IO error — ignore */ }
+            // A cancelled picker returns null above; a missing log or a failed copy is shown.
+            catch (System.Exception ex) { (top.DataContext as MainWindowViewModel)?.SetStatus("Export failed: " + ex.Message); }
         }
     }
 }

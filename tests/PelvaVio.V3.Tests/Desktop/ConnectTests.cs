@@ -97,6 +97,19 @@ public class ConnectTests
         Assert.Equal(status, main.StatusLine);
     }
 
+    [AvaloniaFact]
+    public void A_board_unplugged_while_its_version_is_asked_is_refused_like_a_silent_port()
+    {
+        var device = new OtherSerialDevice(null);
+        using var main = new MainWindowViewModel();
+        _ = Task.Delay(300).ContinueWith(_ => device.Dispose());
+
+        Connect(main, device.PortName);
+
+        Assert.False(main.IsConnected);
+        Assert.Equal("No reply within 1s. Not a Force Knock Detector.", main.StatusLine);
+    }
+
     /// <summary>Some other serial device on a pseudo-terminal: answers every line with one fixed
     /// line, or stays silent.</summary>
     private sealed class OtherSerialDevice : IDisposable

@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text.Json.Nodes;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using PelvaVio.Stubs.BoardSim;
@@ -139,5 +142,35 @@ public sealed class FirmwareViewModelTests : IDisposable
         // The window could not start it: the error shows and the buttons come back.
         vm.OnInstallLaunchFailed("no shell");
         Assert.Equal((false, true, true), (vm.IsDownloading, vm.HasError, vm.ShowActions));
+    }
+
+    [AvaloniaFact]
+    public void An_app_download_from_a_server_that_never_answers_can_be_canceled()
+    {
+        ReleaseBuilder.MakeAppRelease(dir, "1.0.15", 15);
+        // The installer's address takes the connection and never answers it.
+        var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        var manifest = Path.Combine(dir, "pc-app", "manifest.json");
+        var node = JsonNode.Parse(File.ReadAllText(manifest))!;
+        node["url"] = $"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}/setup.exe";
+        File.WriteAllText(manifest, node.ToJsonString());
+        using var main = new MainWindowViewModel();
+        using var fw = new FirmwareViewModel(main);
+
+        fw.CheckAppCommand.Execute(null);
+        Until(() => fw.IsAppUpdateAvailable && fw.IsIdle);
+        // What a bound Cancel button shows: the gate as of the last change it was told of.
+        bool cancelEnabled = false;
+        fw.CancelCommand.CanExecuteChanged += (_, _) => cancelEnabled = fw.CancelCommand.CanExecute(null);
+        fw.DownloadAppCommand.Execute(null);
+        Assert.True(fw.IsBusy && cancelEnabled);
+        // The download waits on the server.
+        using var request = silent.AcceptTcpClientAsync().WaitAsync(TimeSpan.FromSeconds(10)).Result;
+
+        fw.CancelCommand.Execute(null);
+        Until(() => fw.IsIdle);
+        Assert.Equal("Download failed: canceled", fw.AppCheckText);
+        silent.Stop();
     }
 }

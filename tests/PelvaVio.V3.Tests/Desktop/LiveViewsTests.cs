@@ -1,10 +1,12 @@
 using System.Buffers.Binary;
+using System.Runtime.CompilerServices;
 using System.Text;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using PelvaVio.Stubs.BoardSim;
@@ -112,6 +114,38 @@ public class LiveViewsTests
     }
 
     [AvaloniaFact]
+    public void Spectrum_PeakMarkerIsLeftOutOfAViewThatMissesIt_AndANarrowPlotStillDrawsIt()
+    {
+        var sent = new List<string>();
+        using var main = Watch(sent);
+        var vm = Show<SpectrumViewModel>(main, "Spectrum");
+        var det = new byte[V3FrameParser.DetectionPayloadLength];
+        BinaryPrimitives.WriteUInt32LittleEndian(det.AsSpan(2), Rate);
+        BinaryPrimitives.WriteSingleLittleEndian(det.AsSpan(10), 20000f);
+        main.FeedRemoteBytes(Frame(V3FrameParser.TypeDetection, det));
+        var plot = new SpectrumPlot { DataContext = vm };
+        var window = new Window { Width = 800, Height = 300, Content = plot };
+        window.Show();
+
+        // The marker of a peak outside the band is a line in the off-white out-of-band pen.
+        int Markers()
+        {
+            Dispatcher.UIThread.RunJobs();
+            var drawing = new DrawingGroup();
+            using (var ctx = drawing.Open()) plot.Render(ctx);
+            return drawing.Children.OfType<GeometryDrawing>()
+                .Count(d => d.Pen?.Brush is ISolidColorBrush { Color: var c } && c == Color.FromRgb(245, 247, 250));
+        }
+        Assert.Equal(1, Markers());
+        plot.ZoomIn();                       // about 3.2 .. 18.9 kHz
+        Assert.Equal(0, Markers());
+        plot.ResetView();
+        window.Width = 100;                  // a plot narrower than the "20000 Hz" label
+        Assert.Equal(1, Markers());
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public void Scope_FilterOffShowsTheRawMix_FilterOnShowsWhatScopeBandPassMakesOfIt()
     {
         var sent = new List<string>();
@@ -172,5 +206,30 @@ public class LiveViewsTests
         Show<LevelViewModel>(main, "Level");
         await Until(() => !board.Channels[1].RawOn);
         main.DisconnectCommand.Execute(null);
+    }
+
+    [AvaloniaFact]
+    public void Level_GaugeTakenOffTheScreenIsLetGo()
+    {
+        var panel = new StackPanel();
+        var window = new Window { Content = panel };
+        window.Show();
+        var gauge = AddGauge(panel);
+        panel.Children.Clear();
+        Dispatcher.UIThread.RunJobs();
+        GC.Collect();
+        GC.WaitForPendingFinalizers();
+        GC.Collect();
+        Assert.False(gauge.IsAlive);
+        window.Close();
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static WeakReference AddGauge(Panel panel)
+    {
+        var gauge = new ThresholdGaugeControl { Width = 300, Height = 80 };
+        panel.Children.Add(gauge);
+        Dispatcher.UIThread.RunJobs();
+        return new WeakReference(gauge);
     }
 }

@@ -111,6 +111,22 @@ public class RemoteTests
     }
 
     [AvaloniaFact]
+    public void A_hub_that_refuses_the_code_and_closes_ends_the_session_once()
+    {
+        using var hub = Hub();
+        using var session = new RemoteSession();
+        string? reason = null;
+        int closed = 0;
+        session.Errored += r => reason = r;
+        session.Closed += () => Interlocked.Increment(ref closed);
+
+        session.StartReceiverAsync("000000").Wait();
+        Until(() => Volatile.Read(ref closed) > 0);
+        Thread.Sleep(300);
+        Assert.Equal(("no-such-session", 1), (reason, Volatile.Read(ref closed)));
+    }
+
+    [AvaloniaFact]
     public void Flash_relay_puts_the_shared_board_in_its_bootloader_and_relays_its_reply()
     {
         using var hub = Hub();

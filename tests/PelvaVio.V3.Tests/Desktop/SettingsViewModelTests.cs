@@ -1,6 +1,8 @@
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using PelvaVio.Stubs.BoardSim;
+using PelvaVio.V3.Desktop.Controls;
 using PelvaVio.V3.Desktop.ViewModels;
 using PelvaVio.V3.Transport;
 using Xunit;
@@ -120,5 +122,16 @@ public class SettingsViewModelTests
         Assert.Equal((int)vm.BandLow, main.BandLowHz);
         vm.BandLow += 100;
         Assert.Equal("MANUAL", vm.BandSourceText);
+    }
+
+    [AvaloniaFact]
+    public void A_slider_that_turns_logarithmic_keeps_its_value()
+    {
+        var slider = new NudgeSliderControl { Minimum = 1, Maximum = 1000, Value = 15 };
+        var window = new Window { Content = slider };
+        window.Show();
+        slider.IsLogarithmic = true;
+        Assert.Equal(15, slider.Value, 6);
+        window.Close();
     }
 }
