@@ -37,6 +37,11 @@ public sealed class UsbCdcTransport : IDisposable
         catch (TimeoutException) { return 0; }
     }
 
-    /// <summary>Closes the port.</summary>
-    public void Dispose() => port.Dispose();
+    /// <summary>Closes the port. Its stream is closed first: SerialPort's own Dispose waits for
+    /// every queued write, and a write queued after the board was unplugged never drains.</summary>
+    public void Dispose()
+    {
+        if (port.IsOpen) port.BaseStream.Dispose();
+        port.Dispose();
+    }
 }

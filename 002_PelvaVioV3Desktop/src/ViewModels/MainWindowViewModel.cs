@@ -947,9 +947,11 @@ public sealed class MainWindowViewModel : ViewModelBase, IDisposable
         // because it is one of the gate-allowed verbs.
         if (!LicenseGateBlocks)
         {
-            // A board that cannot take stream-on is gone: the half-opened session is torn down.
+            // A board that cannot take stream-on is gone: its port is released without
+            // Disconnect's stream-off write (as in ReaderLoop) and the half-opened session is
+            // torn down.
             try { transport.Write(V3Commands.StreamOn()); }
-            catch { Disconnect(); return; }
+            catch { transport.Dispose(); transport = null; Disconnect(); return; }
             // Push the CURRENT band (defaults 5/8 kHz, or whatever the user
             // dialled in).
             try { transport.Write(V3Commands.SetBand(BandLowHz, BandHighHz)); }
