@@ -44,10 +44,10 @@ public sealed class MainWindowViewModel : ViewModelBase, IDisposable
 
     private readonly DispatcherTimer uiTimer;
     private readonly V3FrameParser parser = new();
-    private readonly SpectrumEngine peakEngine = new();
+    private readonly SpectrumEngine spectrumEngine = new();
     private readonly object snapshotLock = new();
 
-    private PelvaVio.V3.Transport.UsbCdcTransport? transport;
+    private UsbCdcTransport? transport;
     private Thread? readerThread;
     private CancellationTokenSource? readerCts;
 
@@ -208,7 +208,7 @@ public sealed class MainWindowViewModel : ViewModelBase, IDisposable
     /// so callers don't need to repeat the null check.
     public void SendCommand(byte[] cmd)
     {
-        // Licence gate (v2-parity): only the remote-safe verbs pass; every
+        // Licence gate: only the remote-safe verbs pass; every
         // capture/settings/recovery command is dropped controller-side too.
         if (LicenseGateBlocks && !AllowedWhenGated(cmd)) return;
         // The sink is read into a local once, so a concurrent reset to null cannot turn into a
@@ -222,8 +222,8 @@ public sealed class MainWindowViewModel : ViewModelBase, IDisposable
     private static bool AllowedWhenGated(byte[] cmd)
     {
         int end = 0;
-        while (end < cmd.Length && cmd[end] != (byte)' ' && cmd[end] != '\n') end++;
-        string verb = System.Text.Encoding.ASCII.GetString(cmd, 0, end);
+        while (end < cmd.Length && cmd[end] != ' ' && cmd[end] != '\n') end++;
+        string verb = Encoding.ASCII.GetString(cmd, 0, end);
         // Matching is exact and case-sensitive, and a command that starts with a space gives an
         // empty verb, which is rejected.
         return Array.IndexOf(GateAllowedVerbs, verb) >= 0;
@@ -251,15 +251,15 @@ public sealed class MainWindowViewModel : ViewModelBase, IDisposable
     public event Action<float, float>? TickRatioCh2;
     public event Action<float>? KnockThresholdChangedCh2;
 
-    // --- v2-parity: per-channel param setters ----------------------------
+    // --- per-channel param setters ----------------------------
 
     /// <summary>User changed the KS2 Knock Threshold in the settings panel or remote command.</summary>
     public void RequestSetThresholdCh2(float threshold)
     {
         // Outgoing thresholds are clamped to between 1 and 1000. Inbound echoes in
         // NotifyKs2ThresholdFromSettings clamp to between 0 and 1000.
-        var normalized = System.Math.Clamp(threshold, 1.0f, 1000.0f);
-        if (System.Math.Abs(KnockThresholdRatioCh2 - normalized) > 0.0001f)
+        var normalized = Math.Clamp(threshold, 1.0f, 1000.0f);
+        if (Math.Abs(KnockThresholdRatioCh2 - normalized) > 0.0001f)
         {
             KnockThresholdRatioCh2 = normalized;
             Channels.Ks2.KnockThreshold = normalized;
@@ -274,8 +274,8 @@ public sealed class MainWindowViewModel : ViewModelBase, IDisposable
     {
         // This compares against the value before clamping, so an out-of-range echo is clamped and
         // raised each time it arrives.
-        if (System.Math.Abs(KnockThresholdRatioCh2 - threshold) < 0.0001f) return;
-        KnockThresholdRatioCh2 = System.Math.Clamp(threshold, 0.0f, 1000.0f);
+        if (Math.Abs(KnockThresholdRatioCh2 - threshold) < 0.0001f) return;
+        KnockThresholdRatioCh2 = Math.Clamp(threshold, 0.0f, 1000.0f);
         KnockThresholdChangedCh2?.Invoke(KnockThresholdRatioCh2);
     }
 
@@ -332,17 +332,15 @@ public sealed class MainWindowViewModel : ViewModelBase, IDisposable
     /// </summary>
     public void RequestSetAudioMonitorChannel(int channel)
     {
-        {
-            int c = channel == 2 ? 2 : 1;
-            // The normalizing happens before the gate check, and while gated the local state is
-            // left unchanged.
-            if (LicenseGateBlocks) return;
-            if (audioMonitorChannel == c) return;
-            audioMonitorChannel = c;
-            Raise(nameof(MonitorIsKs1));
-            Raise(nameof(MonitorIsKs2));
-            SendCommand(V3Commands.SetAudioChannel(c));
-        }
+        int c = channel == 2 ? 2 : 1;
+        // The normalizing happens before the gate check, and while gated the local state is
+        // left unchanged.
+        if (LicenseGateBlocks) return;
+        if (audioMonitorChannel == c) return;
+        audioMonitorChannel = c;
+        Raise(nameof(MonitorIsKs1));
+        Raise(nameof(MonitorIsKs2));
+        SendCommand(V3Commands.SetAudioChannel(c));
     }
 
     private void ResetAudioMonitorChannelToKs1()
@@ -609,7 +607,7 @@ public sealed class MainWindowViewModel : ViewModelBase, IDisposable
     {
         var line = (cmd ?? "").Trim();
         if (line.Length == 0) return;
-        // Licence gate (v2-parity): gated remotes may not push setting
+        // Licence gate: gated remotes may not push setting
         // changes over the wire.
         if (LicenseGateBlocks) return;
         var parts = line.Split(' ');
@@ -826,11 +824,10 @@ public sealed class MainWindowViewModel : ViewModelBase, IDisposable
 
         // Prefer whatever was selected before, else first runtime port,
         // else first port of any kind.
-        var finder = prior is not null ? Ports.FirstOrDefault(p => p.PortName == prior.PortName) : null;
-        var nextSelection = finder
+        var previous = prior is not null ? Ports.FirstOrDefault(p => p.PortName == prior.PortName) : null;
+        SelectedPort = previous
             ?? Ports.FirstOrDefault(p => p.IsRuntime)
             ?? Ports.First();
-        SelectedPort = nextSelection;
         StatusLine = $"{Ports.Count} device(s) found.";
     }
 
@@ -906,7 +903,7 @@ public sealed class MainWindowViewModel : ViewModelBase, IDisposable
         SerialNumber = identity.Serial;
 
         // Licence + board-state read-back before the stream opens.
-        var licenseReply = SendAndReadValue(transport, V3Commands.License(), "license=", RemoteStaleMs);
+        var licenseReply = SendAndReadValue(transport, V3Commands.License(), "license=", 1500);
         var uidReply = SendAndReadValue(transport, V3Commands.Uid(), "uid=", 800);
         // Evaluate takes whatever came back, which may be null on timeout. An Unknown result
         // leaves LicenseGateBlocks false, so the gate fails open.
@@ -992,7 +989,7 @@ public sealed class MainWindowViewModel : ViewModelBase, IDisposable
         SerialNumber = "—";
         ConnectedAtUtc = null;
         CurrentLicense = LicenseDetails.Unknown();
-        LicenseState = default;
+        LicenseState = LicenseState.NotRead;
         LicenseStatusVisible = false;
         BoardIsLicensed = null;
         BoardAntiClone = null;
@@ -1026,7 +1023,7 @@ public sealed class MainWindowViewModel : ViewModelBase, IDisposable
         {
             try { t.Write(V3Commands.Encode("bootloader")); } catch { }
             // Give the device a moment to flush before the port closes.
-            System.Threading.Thread.Sleep(80);
+            Thread.Sleep(80);
         }
 
         readerCts?.Cancel();
@@ -1040,7 +1037,7 @@ public sealed class MainWindowViewModel : ViewModelBase, IDisposable
 
         IsConnected = false;
         ConnectedAtUtc = null;
-        LicenseState = default;
+        LicenseState = LicenseState.NotRead;
         LicenseStatusVisible = false;
         StatusLine = "Entering firmware update mode…";
         // Release the PC audio too.
@@ -1073,7 +1070,7 @@ public sealed class MainWindowViewModel : ViewModelBase, IDisposable
     /// Off-UI-thread mirror of every CDC read (buffer, byte count), invoked
     /// by the reader loop after the bytes were parsed.
     /// </summary>
-    public System.Action<byte[], int>? RawStreamSink { get; set; }
+    public Action<byte[], int>? RawStreamSink { get; set; }
 
     // --- Remote watch ------------------------------------------------------
 
@@ -1201,7 +1198,7 @@ public sealed class MainWindowViewModel : ViewModelBase, IDisposable
         try { t.Write(command); } catch { return null; }
         var deadline = DateTime.UtcNow.AddMilliseconds(windowMs);
         var buf = new byte[1024];
-        var lineBuf = new System.Text.StringBuilder();
+        var lineBuf = new StringBuilder();
         // Lines that don't match the prefix are discarded, and so is any other traffic that
         // arrives during the window.
         while (DateTime.UtcNow < deadline)
@@ -1383,9 +1380,9 @@ public sealed class MainWindowViewModel : ViewModelBase, IDisposable
         // doesn't compete with the UI thread. Only 1024-sample frames feed
         // the peak readout/spectrum; any other length is ignored by the
         // peak math rather than corrupting the 1024-pt engine input.
-        if (f.Samples.Length == 1024)
+        if (f.Samples.Length == SpectrumEngine.FftSize)
         {
-            var mag = peakEngine.Process(f.Samples);
+            var mag = spectrumEngine.Process(f.Samples);
 
             // Brute-force 1024-pt peak (bin 0 excluded as DC). Latch the
             // frequency and the magnitude in dB at that bin for the Level
@@ -1471,7 +1468,6 @@ public sealed class MainWindowViewModel : ViewModelBase, IDisposable
         {
             d = latestDetection;
             gaps = seqGaps;
-            _ = streamRestarts;
             // Latched peak freq + brute-force top freq persist deliberately.
             // Reset is the Disconnect path.
         }
@@ -1486,15 +1482,15 @@ public sealed class MainWindowViewModel : ViewModelBase, IDisposable
         // KS2 mirror (2ch): readout fed from the channel registry.
         if (Ks2Active)
         {
-            var chL = Channels.Ks2;
-            var pa = chL.PeakFreqHz > 0f ? $"{chL.PeakFreqHz:F0}" : "—";
+            var ks2 = Channels.Ks2;
+            var ks2PeakLabel = ks2.PeakFreqHz > 0f ? $"{ks2.PeakFreqHz:F0}" : "—";
             // A DetectionFrame is built from the KS2 registry so the shared readout code can
             // render it, with sequence and sample-rate fields left at zero.
-            var df = new DetectionFrame(0, 0, chL.PeakDb, chL.PeakFreqHz, chL.VppAdc,
-                chL.ClippingCount, chL.Ratio, chL.KnockFlag, chL.EventCount, chL.PeakRatio, 0);
-            Ks2Readout.OnDetectionFrame(df, pa);
-            Ks2Readout.SetPeakRatio(chL.PeakRatio, KnockThresholdRatioCh2);
-            TickRatioCh2?.Invoke(chL.Ratio, chL.PeakRatio);
+            var ks2Frame = new DetectionFrame(0, 0, ks2.PeakDb, ks2.PeakFreqHz, ks2.VppAdc,
+                ks2.ClippingCount, ks2.Ratio, ks2.KnockFlag, ks2.EventCount, ks2.PeakRatio, 0);
+            Ks2Readout.OnDetectionFrame(ks2Frame, ks2PeakLabel);
+            Ks2Readout.SetPeakRatio(ks2.PeakRatio, KnockThresholdRatioCh2);
+            TickRatioCh2?.Invoke(ks2.Ratio, ks2.PeakRatio);
         }
 
         if (d is { } detection)
@@ -1508,9 +1504,9 @@ public sealed class MainWindowViewModel : ViewModelBase, IDisposable
             {
                 // The DETECTION peak Hz is checked against the RAW spectrum magnitude. With no
                 // spectrum yet, the label stays "—" rather than showing an unverified Hz.
-                var floorDb = MagnitudeDbAt(detection.PeakFreqHz);
-                if (floorDb is null) label = "—";
-                else if (floorDb.Value < DbFloor) label = "weak";
+                var peakDb = MagnitudeDbAt(detection.PeakFreqHz);
+                if (peakDb is null) label = "—";
+                else if (peakDb.Value < DbFloor) label = "weak";
                 else label = $"{detection.PeakFreqHz:F0}";
             }
             Readout.OnDetectionFrame(detection, label);
@@ -1529,7 +1525,7 @@ public sealed class MainWindowViewModel : ViewModelBase, IDisposable
             && LatestTopFreqHz <= BandHighHz;
         Readout.SetTopFreq(topLabel, topCrossed);
 
-        // Remote-stale gate (v2-parity): while watching, a silent owner
+        // Remote-stale gate: while watching, a silent owner
         // must not leave frozen numbers up next to a normal status line.
         if (IsRemoteWatching)
         {
@@ -1689,7 +1685,7 @@ public sealed class MainWindowViewModel : ViewModelBase, IDisposable
         get => listenVolume;
         set
         {
-            var clamped = System.Math.Clamp(value, 0.0, 100.0);
+            var clamped = Math.Clamp(value, 0.0, 100.0);
             // Changes smaller than 0.01 are ignored. The gain is value / 50, so the default of 70
             // gives 1.4.
             if (Math.Abs(clamped - listenVolume) < 0.01) return;
@@ -1828,8 +1824,8 @@ public sealed class MainWindowViewModel : ViewModelBase, IDisposable
     /// <see cref="KnockThresholdChanged"/> fires only when the value moved.</summary>
     public void RequestSetThreshold(float threshold)
     {
-        var normalized = System.Math.Clamp(threshold, 1.0f, 1000.0f);
-        if (System.Math.Abs(KnockThresholdRatio - normalized) > 0.0001f)
+        var normalized = Math.Clamp(threshold, 1.0f, 1000.0f);
+        if (Math.Abs(KnockThresholdRatio - normalized) > 0.0001f)
         {
             KnockThresholdRatio = normalized;
             KnockThresholdChanged?.Invoke(normalized);
@@ -1841,9 +1837,9 @@ public sealed class MainWindowViewModel : ViewModelBase, IDisposable
     /// value; no command is sent.</summary>
     public void NotifyKnockThresholdFromSettings(float threshold)
     {
-        if (System.Math.Abs(KnockThresholdRatio - threshold) < 0.0001f) return;
+        if (Math.Abs(KnockThresholdRatio - threshold) < 0.0001f) return;
         // This compares against the raw echo before clamping to between 0 and 1000.
-        KnockThresholdRatio = System.Math.Clamp(threshold, 0.0f, 1000.0f);
+        KnockThresholdRatio = Math.Clamp(threshold, 0.0f, 1000.0f);
         KnockThresholdChanged?.Invoke(KnockThresholdRatio);
     }
 
@@ -1859,10 +1855,10 @@ public sealed class MainWindowViewModel : ViewModelBase, IDisposable
         if (channel == 1) return;
         // Optimistic local set first, so Ks2Active flips without waiting
         // for the device's echo.
-        var chv = Channels.ById(channel);
-        if (chv != null)
+        var state = Channels.ById(channel);
+        if (state != null)
         {
-            chv.Enabled = on;
+            state.Enabled = on;
         }
         SendCommand(V3Commands.SetChannelEnabled(channel, on));
         if (channel == 2)
