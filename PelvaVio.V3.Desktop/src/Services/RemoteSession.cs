@@ -263,18 +263,18 @@ public sealed class RemoteSession : IDisposable
                 // fw-cmd/fw-resp lockstep.
                 text.Clear();
                 using var binary = new MemoryStream();
-                WebSocketReceiveResult rr;
+                WebSocketReceiveResult result;
                 WebSocketMessageType mt;
                 do
                 {
-                    rr = await w.ReceiveAsync(buffer, token).ConfigureAwait(false);
-                    mt = rr.MessageType;
+                    result = await w.ReceiveAsync(buffer, token).ConfigureAwait(false);
+                    mt = result.MessageType;
                     // A close ends the loop; the finally block raises Closed once.
                     if (mt == WebSocketMessageType.Close) return;
-                    if (mt == WebSocketMessageType.Text) text.Append(chars, 0, utf8.GetChars(buffer, 0, rr.Count, chars, 0, rr.EndOfMessage));
-                    else                                 binary.Write(buffer, 0, rr.Count);
+                    if (mt == WebSocketMessageType.Text) text.Append(chars, 0, utf8.GetChars(buffer, 0, result.Count, chars, 0, result.EndOfMessage));
+                    else                                 binary.Write(buffer, 0, result.Count);
                 }
-                while (!rr.EndOfMessage);
+                while (!result.EndOfMessage);
 
                 if (mt == WebSocketMessageType.Binary)
                 {

@@ -101,7 +101,7 @@ public sealed class ReadoutViewModel : ViewModelBase
     // Equality guard for KnockPulse in OnDetectionFrame: frames repeating the
     // same EventCount must not fire a pulse. -1 sentinel = "no event observed
     // yet since reset".
-    private long lastEventCountNum = -1;
+    private long lastEventCount = -1;
 
     private string _knockState = "idle";
     public string KnockState
@@ -175,9 +175,9 @@ public sealed class ReadoutViewModel : ViewModelBase
         // The first frame after construction or Reset only records the count, so a stream that
         // starts mid-run with a nonzero count does not flash. A count that goes down is also
         // ignored, and the lower value becomes the new baseline.
-        if (lastEventCountNum >= 0 && n > lastEventCountNum)
+        if (lastEventCount >= 0 && n > lastEventCount)
             KnockPulse?.Invoke(KnockIntensity(f.PeakRatio));
-        lastEventCountNum = n;
+        lastEventCount = n;
 
         // The hold is measured from the last flagged frame, so the indicator only turns off when
         // another frame arrives after 150 ms; with no frames it stays lit.
@@ -246,7 +246,7 @@ public sealed class ReadoutViewModel : ViewModelBase
         // The event-count baseline and threshold must be cleared along with the text; otherwise
         // the first frame of the next run could fire a pulse against the old count.
         lastKnockUtc    = DateTime.MinValue;
-        lastEventCountNum = -1;
+        lastEventCount = -1;
         currentThreshold   = 0f;
     }
 }

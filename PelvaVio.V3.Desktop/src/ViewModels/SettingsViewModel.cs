@@ -25,7 +25,7 @@ public sealed class SettingsViewModel : ViewModelBase, IDisposable
     // J1'), c ≈ 900 m/s the speed of sound in the hot end gas and B the bore in metres.
     // An 86 mm bore gives ≈ 6.1 kHz.
     private const double DraperModeFactor = 1.8412;
-    private const double EndGasSoundSpeedMs = 900.0;
+    private const double EndGasSoundSpeedMps = 900.0;
     /// <summary>The band from the bore spans the estimate ± 10 %, edges rounded to 10 Hz.</summary>
     private const double BoreBandHalfWidth = 0.10;
 
@@ -205,7 +205,7 @@ public sealed class SettingsViewModel : ViewModelBase, IDisposable
     public double BoreRowOpacity => BandFromBore ? 1.0 : 0.6;
 
     private static double KnockHzForBore(double boreMm) =>
-        DraperModeFactor * EndGasSoundSpeedMs / (Math.PI * boreMm / 1000.0);
+        DraperModeFactor * EndGasSoundSpeedMps / (Math.PI * boreMm / 1000.0);
 
     private static (int Low, int High)? BandForBore(decimal? boreMm)
     {
