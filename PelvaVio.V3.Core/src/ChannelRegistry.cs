@@ -26,8 +26,7 @@ public sealed class ChannelRegistry
     public void ApplyStats(int channelId, float ratio, float peakRatio, float peakDb, float peakFreqHz,
                            ushort vppAdc, ushort clippingCount, uint eventCount, bool knockFlag)
     {
-        var ch = ById(channelId);
-        ch?.ApplyStats(ratio, peakRatio, peakDb, peakFreqHz, vppAdc, clippingCount, eventCount, knockFlag);
+        ById(channelId)?.ApplyStats(ratio, peakRatio, peakDb, peakFreqHz, vppAdc, clippingCount, eventCount, knockFlag);
     }
 
     /// <summary>

@@ -56,18 +56,18 @@ public static class AudioGapPolicy
     {
         if (prevTRelMs < 0) return GapResult.None;
 
-        var dlt = tRelMs - prevTRelMs;
+        var deltaMs = tRelMs - prevTRelMs;
         // Repeated or backwards timestamps produce no gap.
-        if (dlt <= 0) return GapResult.None;
+        if (deltaMs <= 0) return GapResult.None;
 
         var frameMs = sampleCount * 1000.0 / sampleRateHz;
-        var expectedLo = dlt - frameMs; // 不足ミリ秒
+        var shortfallMs = deltaMs - frameMs; // 不足ミリ秒
         // Only a shortfall beyond half a frame counts; e.g. with 256 samples at 44100 Hz (≈5.8 ms
         // per frame), a 10 ms step leaves ≈4.2 ms, which is over 2.9 ms, so ≈185 silence samples
         // are inserted.
-        if (expectedLo <= frameMs / 2) return GapResult.None; // tick 誤差以内
+        if (shortfallMs <= frameMs / 2) return GapResult.None; // tick 誤差以内
 
-        var silence = (int)Math.Round(expectedLo * sampleRateHz / 1000.0);
+        var silence = (int)Math.Round(shortfallMs * sampleRateHz / 1000.0);
         if (silence <= 0) return GapResult.None;
 
         // Gaps longer than the whole ring clear the buffer instead of filling it with silence.
@@ -164,7 +164,7 @@ public sealed class SensorAudioPipe
         var nyquist = sampleRateHz * 0.5;
         var lo = Math.Max(1.0, bandLowHz);
         // Keeps the top edge just below Nyquist, and lo is kept at least 1 Hz.
-        var hi = Math.Min((double)bandHighHz, nyquist * 0.98);
+        var hi = Math.Min(bandHighHz, nyquist * 0.98);
         // Natural mode, an empty band or a bad rate disables filtering and clears state;
         // bpConfigRate 0 forces a reconfigure if KnockFocus is later used.
         if (mode != ListenMode.KnockFocus || lo >= hi || sampleRateHz <= 0)

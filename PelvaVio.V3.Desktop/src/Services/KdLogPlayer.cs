@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Linq;
 using Avalonia.Threading;
+using PelvaVio.V3.Core;
 using PelvaVio.V3.Protocol.KdLog;
 
 namespace PelvaVio.V3.Desktop.Services;
@@ -73,7 +74,7 @@ public sealed class KdLogPlayer
             ? log.Header.DurationMs
             : (records.Length == 0 ? 0u : records[^1].TRelMs);
         // The display row is always 512 wide, whatever the file's bin count.
-        rowBuf = new float[512]; // reused scratch — see field comment
+        rowBuf = new float[SpectrumEngine.BinCount]; // reused scratch — see field comment
         timer = new DispatcherTimer(DispatcherPriority.Render)
         {
             Interval = TimeSpan.FromMilliseconds(16),
@@ -219,7 +220,7 @@ public sealed class KdLogPlayer
         virtualMs = ms;
         // The cursor lands after every record at or before ms, so those are treated as having
         // already happened.
-        cursor = LowerBound(ms);
+        cursor = UpperBound(ms);
         if (repaint)
         {
             // Count up to PrefillSpectrumRows spectrum records backwards from the
@@ -249,7 +250,7 @@ public sealed class KdLogPlayer
 
     /// <summary>Index of the first record whose t_rel_ms is strictly greater than <paramref
     /// name="ms"/> — i.e. "everything at or before this point has already happened."</summary>
-    private int LowerBound(double ms)
+    private int UpperBound(double ms)
     {
         int lo = 0, hi = records.Length;
         while (lo < hi)

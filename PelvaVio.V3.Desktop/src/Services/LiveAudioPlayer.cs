@@ -172,15 +172,13 @@ public sealed class LiveAudioPlayer : IDisposable
     public void PushKs1(short[] samples, int sampleRateHz, long sequence, long timestampMs)
     {
         if (!armed || selectedChannel != 1) return;
-        var pipe = EnsureRunning(sampleRateHz);
-        pipe?.PushInt16Sequenced(samples, 0, samples.Length, sampleRateHz, sequence, timestampMs);
+        EnsureRunning(sampleRateHz)?.PushInt16Sequenced(samples, 0, samples.Length, sampleRateHz, sequence, timestampMs);
     }
 
     public void PushKs2(short[] samples, int sampleRateHz, long sequence, long timestampMs)
     {
         if (!armed || selectedChannel != 2) return;
-        var pipe = EnsureRunning(sampleRateHz);
-        pipe?.PushInt16Sequenced(samples, 0, samples.Length, sampleRateHz, sequence, timestampMs);
+        EnsureRunning(sampleRateHz)?.PushInt16Sequenced(samples, 0, samples.Length, sampleRateHz, sequence, timestampMs);
     }
 
     // Bypasses the ks1/ks2 channel selection, but is still gated by IsArmed and
@@ -189,8 +187,7 @@ public sealed class LiveAudioPlayer : IDisposable
     public void PushRawTimed(short[] samples, int sampleCount, int sampleRateHz, long tRelMs)
     {
         if (!armed) return;
-        var pipe = EnsureRunning(sampleRateHz);
-        pipe?.PushInt16Timed(samples, 0, sampleCount, sampleRateHz, tRelMs);
+        EnsureRunning(sampleRateHz)?.PushInt16Timed(samples, 0, sampleCount, sampleRateHz, tRelMs);
     }
 
     public void SetChannel(int pcChannelId)

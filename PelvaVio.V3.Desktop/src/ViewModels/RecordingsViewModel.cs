@@ -71,7 +71,7 @@ public sealed class RecordingsViewModel : ViewModelBase
                     Recordings.Add(new RecordingItem
                     {
                         Path = f,
-                        Name = System.IO.Path.GetFileNameWithoutExtension(f),
+                        Name = Path.GetFileNameWithoutExtension(f),
                         DateLabel = h.StartUnixMs > 0
                             ? DateTimeOffset.FromUnixTimeMilliseconds(h.StartUnixMs).LocalDateTime.ToString("g")
                             : fi.LastWriteTime.ToString("g"),
@@ -123,7 +123,7 @@ public sealed class RecordingsViewModel : ViewModelBase
                 }
                 // Validate it's really a PelvaVio log before copying.
                 KdLogReader.ReadHeader(src);
-                string dest = UniquePath(System.IO.Path.Combine(dir, System.IO.Path.GetFileName(src)));
+                string dest = UniquePath(Path.Combine(dir, Path.GetFileName(src)));
                 // Copy does not overwrite. If a same-named file appears between UniquePath and
                 // Copy, the copy throws and the file is counted as skipped.
                 File.Copy(src, dest);
@@ -153,13 +153,13 @@ public sealed class RecordingsViewModel : ViewModelBase
     private static string UniquePath(string path)
     {
         if (!File.Exists(path)) return path;
-        string dir = System.IO.Path.GetDirectoryName(path)!;
-        string stem = System.IO.Path.GetFileNameWithoutExtension(path);
-        string ext = System.IO.Path.GetExtension(path);
+        string dir = Path.GetDirectoryName(path)!;
+        string stem = Path.GetFileNameWithoutExtension(path);
+        string ext = Path.GetExtension(path);
         int n = 1;
         while (true)
         {
-            string candidate = System.IO.Path.Combine(dir, $"{stem} ({n}){ext}");
+            string candidate = Path.Combine(dir, $"{stem} ({n}){ext}");
             if (!File.Exists(candidate)) return candidate;
             n++;
         }

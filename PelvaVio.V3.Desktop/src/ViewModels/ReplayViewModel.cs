@@ -53,7 +53,7 @@ public sealed class ReplayViewModel : ViewModelBase, IDisposable
         waterfall = new WaterfallViewModel(parent, replay: true) { BandLowHz = header.BandLowHz, BandHighHz = header.BandHighHz };
         currentPage = level;
 
-        Title = System.IO.Path.GetFileNameWithoutExtension(path);
+        Title = Path.GetFileNameWithoutExtension(path);
         Subtitle = BuildSubtitle(header, player.DurationMs);
 
         var ordered = log.Records.OrderBy(r => r.TRelMs).ToList();
@@ -290,7 +290,7 @@ public sealed class ReplayViewModel : ViewModelBase, IDisposable
 
     private static string BuildSubtitle(KdLogHeader h, uint durationMs)
     {
-        var parts = new System.Collections.Generic.List<string>();
+        var parts = new List<string>();
         if (h.StartUnixMs > 0)
             parts.Add(DateTimeOffset.FromUnixTimeMilliseconds(h.StartUnixMs).LocalDateTime.ToString("g"));
         parts.Add(FmtTime(durationMs, tenths: false));

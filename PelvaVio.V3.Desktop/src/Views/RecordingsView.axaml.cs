@@ -12,11 +12,11 @@ namespace PelvaVio.V3.Desktop.Views
         public RecordingsView()
         {
             InitializeComponent();
-            Avalonia.Input.DragDrop.SetAllowDrop(this, true);
+            DragDrop.SetAllowDrop(this, true);
             // Registered on both tunnel and bubble routes so the view sees drags over its children
             // before any of them can mark the event handled.
-            AddHandler(Avalonia.Input.DragDrop.DragOverEvent, OnDragOver, Avalonia.Interactivity.RoutingStrategies.Tunnel | Avalonia.Interactivity.RoutingStrategies.Bubble);
-            AddHandler(Avalonia.Input.DragDrop.DropEvent, OnDrop, Avalonia.Interactivity.RoutingStrategies.Tunnel | Avalonia.Interactivity.RoutingStrategies.Bubble);
+            AddHandler(DragDrop.DragOverEvent, OnDragOver, RoutingStrategies.Tunnel | RoutingStrategies.Bubble);
+            AddHandler(DragDrop.DropEvent, OnDrop, RoutingStrategies.Tunnel | RoutingStrategies.Bubble);
         }
 
         // Import one or more .kdlog files from anywhere on disk (exported/shared from the phone app).
@@ -39,7 +39,7 @@ namespace PelvaVio.V3.Desktop.Views
         private void OnDragOver(object? sender, DragEventArgs e)
         {
             // Only drags that carry files get the copy cursor. Anything else is refused.
-            e.DragEffects = e.Data.Contains(Avalonia.Input.DataFormats.Files) ? Avalonia.Input.DragDropEffects.Copy : Avalonia.Input.DragDropEffects.None;
+            e.DragEffects = e.Data.Contains(DataFormats.Files) ? DragDropEffects.Copy : DragDropEffects.None;
         }
 
         private void OnDrop(object? sender, DragEventArgs e)
@@ -54,7 +54,7 @@ namespace PelvaVio.V3.Desktop.Views
         /// <summary>
         /// Items with no local file path are skipped, so nulls never reach ImportFiles.
         /// </summary>
-        private static System.Collections.Generic.IEnumerable<string> LocalPaths(System.Collections.Generic.IEnumerable<IStorageItem> items) =>
+        private static IEnumerable<string> LocalPaths(IEnumerable<IStorageItem> items) =>
             items.Select(f => f.TryGetLocalPath()).Where(p => !string.IsNullOrEmpty(p))!;
 
         private async void OnExport(object? sender, RoutedEventArgs e)
@@ -76,12 +76,12 @@ namespace PelvaVio.V3.Desktop.Views
                 if (file == null) return;
                 // The source is opened first, so a missing log throws before the destination is
                 // opened for writing.
-                await using var src = System.IO.File.OpenRead(item.Path);
+                await using var src = File.OpenRead(item.Path);
                 await using var dst = await file.OpenWriteAsync();
                 await src.CopyToAsync(dst);
             }
             // A cancelled picker returns null above; a missing log or a failed copy is shown.
-            catch (System.Exception ex) { (top.DataContext as MainWindowViewModel)?.SetStatus("Export failed: " + ex.Message); }
+            catch (Exception ex) { (top.DataContext as MainWindowViewModel)?.SetStatus("Export failed: " + ex.Message); }
         }
     }
 }

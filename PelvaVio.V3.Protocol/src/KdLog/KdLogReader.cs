@@ -43,7 +43,7 @@ public static class KdLogReader
     {
         try
         {
-            Span<byte> magic = stackalloc byte[4];
+            Span<byte> magic = stackalloc byte[KdLogFormat.Magic.Length];
             if (r.Read(magic) != magic.Length || !magic.SequenceEqual(KdLogFormat.Magic))
                 throw new InvalidDataException("Not a .kdlog recording.");
             var version = r.ReadUInt16();
