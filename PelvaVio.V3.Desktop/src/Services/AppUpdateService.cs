@@ -86,8 +86,7 @@ public sealed class AppUpdateService
                     "PelvaVio", "updates");
                 Directory.CreateDirectory(dir);
 
-                var fileName = SafeFileName(manifest);
-                var dest = Path.Combine(dir, fileName);
+                var dest = Path.Combine(dir, SafeFileName(manifest));
                 var bytes = StreamDownload(manifest, ct);
 
                 if (!string.IsNullOrEmpty(manifest.Sha256))
@@ -141,8 +140,7 @@ public sealed class AppUpdateService
     {
         try
         {
-            var seg = new Uri(manifest.Url).Segments;
-            var name = seg[^1];
+            var name = new Uri(manifest.Url).Segments[^1];
             if (!string.IsNullOrWhiteSpace(name) && name != "/")
             {
                 foreach (var c in Path.GetInvalidFileNameChars())

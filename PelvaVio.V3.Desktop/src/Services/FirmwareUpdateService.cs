@@ -156,10 +156,10 @@ public sealed class FirmwareUpdateService
         foreach (var hw in candidates)
         {
             var label = hw?.ToString() ?? "any";
-            var manifest = FetchManifest(hw, ct, out var mErr);
+            var manifest = FetchManifest(hw, ct, out var manifestError);
             if (manifest == null)
             {
-                Log($"hw {label}: manifest fetch failed: {mErr}");
+                Log($"hw {label}: manifest fetch failed: {manifestError}");
                 continue;
             }
 
@@ -290,21 +290,21 @@ public sealed class FirmwareUpdateService
         }
 
         // Wait for the bootloader port to enumerate.
-        var bootlEndpoint = WaitForEndpoint(isBootloader: true, timeoutMs: 12000, ct);
+        var bootloaderEndpoint = WaitForEndpoint(isBootloader: true, timeoutMs: 12000, ct);
         // Failure here reports inBootloader false because no bootloader port was seen; from the
         // open step onward the board is known to be in update mode, so later failures pass true.
-        if (bootlEndpoint == null)
+        if (bootloaderEndpoint == null)
             return Fail(
                 "Bootloader not found",
                 "The board did not re-enumerate in update mode. Reset the board and try again, or keep it on the same USB port.",
                 false);
-        Log("bootloader port found: " + bootlEndpoint.PortName);
+        Log("bootloader port found: " + bootloaderEndpoint.PortName);
 
-        var link = OpenBootloaderWithRetry(bootlEndpoint, ct, out var openErr);
+        var link = OpenBootloaderWithRetry(bootloaderEndpoint, ct, out var openErr);
         if (link == null)
             return Fail(
                 "Could not open the board in update mode",
-                $"{bootlEndpoint.PortName}: {openErr}\n\n" +
+                $"{bootloaderEndpoint.PortName}: {openErr}\n\n" +
                 "The board is in update mode — retry the update, or unplug and replug it and retry.",
                 true);
 
@@ -582,7 +582,7 @@ public sealed class FirmwareUpdateService
 
         public void OnPhase(KdfwFlasher.Phase phase)
         {
-            var (step, text, ind) = phase switch
+            var (step, text, indeterminate) = phase switch
             {
                 KdfwFlasher.Phase.Selecting => (FwStep.EnterUpdate, "Preparing the board…", true),
                 KdfwFlasher.Phase.Erasing => (FwStep.EnterUpdate, "Erasing the application area…", true),
@@ -594,7 +594,7 @@ public sealed class FirmwareUpdateService
                 _ => (FwStep.Writing, "Working…", true),
             };
             svc.Log($"phase: {phase}");
-            svc.Report(new FwProgress(step, text, 0, total, ind));
+            svc.Report(new FwProgress(step, text, 0, total, indeterminate));
         }
 
         public void OnChunkProgress(long uploaded, long totalBytes) =>

@@ -143,17 +143,17 @@ public sealed class RemoteFlashProxy : IDisposable
             // The bootloader port is closed first so the board can re-enumerate as the app.
             CloseLink();
             bool ok = false;
-            string? err = null;
+            string? firmwareVersion = null;
             var appEp = WaitForApp(15000);
             if (appEp is not null)
             {
                 Thread.Sleep(800); // let the re-enumerated port settle
                 Dispatcher.UIThread.Invoke(() => main.ConnectToPort(appEp));
                 ok = main.IsConnected;
-                // On success the error field carries the firmware version instead of a message.
-                if (ok) err = main.FirmwareVersion;
+                // On success the fw field carries the board's firmware version.
+                if (ok) firmwareVersion = main.FirmwareVersion;
             }
-            session.SendFwDoneAsync(m.ReqId, ok, err);
+            session.SendFwDoneAsync(m.ReqId, ok, firmwareVersion);
         });
     }
 
@@ -203,8 +203,8 @@ public sealed class RemoteFlashProxy : IDisposable
         // the port name can change.
         for (int i = 1; i <= 6; i++)
         {
-            var again = UsbDeviceDiscovery.Scan().FirstOrDefault(e => e.IsBootloader);
-            if (again is not null) portName = again.PortName;
+            var rescanned = UsbDeviceDiscovery.Scan().FirstOrDefault(e => e.IsBootloader);
+            if (rescanned is not null) portName = rescanned.PortName;
             // The link is disposed on every failed open so the port is free for the next attempt.
             var link = new BootloaderSerialLink(portName, 115200);
             try

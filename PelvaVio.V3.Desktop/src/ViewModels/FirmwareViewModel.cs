@@ -477,9 +477,9 @@ public sealed class FirmwareViewModel : ViewModelBase, IDisposable
             default:
                 // Only Success and Failed are handled above, so "unknown" covers any other result
                 // type.
-                outcome = result is FwFlashResult.Failed ff ? "failed" : "unknown";
+                outcome = result is FwFlashResult.Failed ? "failed" : "unknown";
                 newFirmware = null;
-                detail = result is FwFlashResult.Failed ff2 ? ff2.Title : null;
+                detail = result is FwFlashResult.Failed failed ? failed.Title : null;
                 break;
         }
 
