@@ -121,32 +121,32 @@ public sealed class ScopePlot : Control
 
         // Copied to a local so every check and draw in this pass uses the same view model even if
         // DataContext changes meanwhile.
-        ScopeViewModel? local = vm;
-        if (local is not null)
+        ScopeViewModel? model = vm;
+        if (model is not null)
         {
             // KS2 data is drawn only when the twin sensor is active, even if HasDataKs2 or ShowKs2
             // is set.
-            bool twinRequested = local.Ks2Active;
-            if (local.HasData && local.ShowKs1)
+            bool twinRequested = model.Ks2Active;
+            if (model.HasData && model.ShowKs1)
             {
                 // teal=KS1 when alone; when the twin runs, KS1 is the cyan trace.
-                DrawWaveform(ctx, local, channel: 1, local.GainKs1, twinRequested ? Ks1Pen : TealPen, left, top, right, bottom);
+                DrawWaveform(ctx, model, channel: 1, model.GainKs1, twinRequested ? Ks1Pen : TealPen, left, top, right, bottom);
             }
 
-            if (twinRequested && local.HasDataKs2 && local.ShowKs2)
+            if (twinRequested && model.HasDataKs2 && model.ShowKs2)
             {
-                DrawWaveform(ctx, local, channel: 2, local.GainKs2, Ks2Pen, left, top, right, bottom);
+                DrawWaveform(ctx, model, channel: 2, model.GainKs2, Ks2Pen, left, top, right, bottom);
             }
 
             if (twinRequested)
             {
-                DrawLegend(ctx, local, left, top);
+                DrawLegend(ctx, model, left, top);
             }
         }
 
         // Amplitude limits are labelled only in single-sensor mode, because two traces with
         // different gains share no single scale.
-        DrawAxisLabels(ctx, left, top, right, bottom, local is not null && !local.Ks2Active ? local.GainKs1 : null);
+        DrawAxisLabels(ctx, left, top, right, bottom, model is not null && !model.Ks2Active ? model.GainKs1 : null);
 
         ctx.DrawRectangle(null, FramePen, new Rect(left, top, right - left, bottom - top));
     }
@@ -177,11 +177,11 @@ public sealed class ScopePlot : Control
         ctx.DrawLine(CenterPen, new Point(left, mid), new Point(right, mid));
     }
 
-    private static void DrawWaveform(DrawingContext ctx, ScopeViewModel local, int channel, double gain, IPen pen, double left, double top, double right, double bottom)
+    private static void DrawWaveform(DrawingContext ctx, ScopeViewModel model, int channel, double gain, IPen pen, double left, double top, double right, double bottom)
     {
         // Must match the length of the view model's sample rings; both Array.Copy calls assume
         // exactly n elements.
-        const int n = 4096;
+        const int n = ScopeViewModel.WindowSamples;
         double plotW = right - left;
         double mid = (top + bottom) / 2.0;
         double halfH = (bottom - top) / 2.0;
@@ -190,10 +190,10 @@ public sealed class ScopePlot : Control
         // a live-audio push) can't tear mid-resample. Oldest→newest starting at that
         // channel's own WriteIndex.
         short[] snap = new short[n];
-        lock (local.SamplesLock)
+        lock (model.SamplesLock)
         {
-            short[] src = channel == 2 ? local.SamplesKs2 : local.Samples;
-            int writeIdx = channel == 2 ? local.WriteIndexKs2 : local.WriteIndex;
+            short[] src = channel == 2 ? model.SamplesKs2 : model.Samples;
+            int writeIdx = channel == 2 ? model.WriteIndexKs2 : model.WriteIndex;
             // Unwrap the ring: elements from writeIdx to the end are the oldest. For example,
             // writeIdx 1000 copies 3096 old samples, then the 1000 newest. writeIdx must be in
             // 0..n, or Array.Copy throws.
@@ -225,7 +225,7 @@ public sealed class ScopePlot : Control
         ctx.DrawGeometry(null, pen, geom);
     }
 
-    private static void DrawLegend(DrawingContext ctx, ScopeViewModel local, double left, double top)
+    private static void DrawLegend(DrawingContext ctx, ScopeViewModel model, double left, double top)
     {
         double x = left + 6;
         double y = top + 4;
@@ -242,15 +242,15 @@ public sealed class ScopePlot : Control
             x += tl.Width + 16;
         }
 
-        Chip(Ks1Color, $"KS1 ×{local.GainKs1:0.#}", local.ShowKs1);
-        Chip(Ks2Color, $"KS2 ×{local.GainKs2:0.#}", local.ShowKs2);
+        Chip(Ks1Color, $"KS1 ×{model.GainKs1:0.#}", model.ShowKs1);
+        Chip(Ks2Color, $"KS2 ×{model.GainKs2:0.#}", model.ShowKs2);
     }
 
     private static void DrawAxisLabels(DrawingContext ctx, double left, double top, double right, double bottom, double? gain)
     {
         double sr = SpectrumEngine.CurrentSampleRateHz;
         // Time span of one window in ms. At 48000 Hz that is 4096 / 48 ≈ 85 ms.
-        double windowMs = 4096 / (sr / 1000.0);
+        double windowMs = ScopeViewModel.WindowSamples / (sr / 1000.0);
 
         for (int i = 0; i <= 10; i += 2)
         {

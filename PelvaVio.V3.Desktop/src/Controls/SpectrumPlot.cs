@@ -109,7 +109,7 @@ public sealed class SpectrumPlot : Control
     private bool panning;
     private Point panLast;
 
-    ViewModels.SpectrumViewModel? vm;
+    SpectrumViewModel? vm;
 
     public SpectrumPlot()
     {
@@ -123,7 +123,7 @@ public sealed class SpectrumPlot : Control
         base.OnDataContextChanged(e);
         // Detach the old view model's signal before rebinding.
         if (vm != null) vm.Updated -= OnVmUpdated;
-        vm = DataContext as ViewModels.SpectrumViewModel;
+        vm = DataContext as SpectrumViewModel;
         if (vm != null) vm.Updated += OnVmUpdated;
         InvalidateVisual();
     }
@@ -231,7 +231,7 @@ public sealed class SpectrumPlot : Control
         var plotTop = TopPad;
         var plotRight = w - RightPad;
         var plotBottom = h - BottomPad;
-        if (plotRight - plotLeft <= MinDbSpan || plotBottom - plotTop <= MinDbSpan) return;
+        if (plotRight - plotLeft <= 10 || plotBottom - plotTop <= 10) return;
 
         // Resolve the view span (auto-fit until the user zooms).
         double f0, f1, d0, d1;
@@ -478,14 +478,14 @@ public sealed class SpectrumPlot : Control
         var pointerX = pos.X;
 
         // Dragging a handle moves the matching band edge in the view model.
-        if (activeHandle is { } mode && vm != null)
+        if (activeHandle is { } handle && vm != null)
         {
             // The pointer is mapped with the clamped current view, so dragging past the plot edge
             // pins the band edge at the visible window's limit.
             var hz = (int)Math.Round(XToHzView(pointerX));
             // Only the first channel's band properties are written. BandDraggable keeps channel 2
             // from reaching this path.
-            if (mode == DragHandle.Low) vm.BandLowHz = hz; else vm.BandHighHz = hz;
+            if (handle == DragHandle.Low) vm.BandLowHz = hz; else vm.BandHighHz = hz;
             InvalidateVisual();
             e.Handled = true;
             return;
@@ -494,23 +494,22 @@ public sealed class SpectrumPlot : Control
         // Dragging the plot pans the viewport.
         if (panning)
         {
-            var pos2 = e.GetPosition(this);
             var r = PlotRect();
             if (r.Width > 1 && r.Height > 1)
             {
                 EnsureSeeded();
                 // Convert the pixel delta into logical (Hz / dB) deltas of the current view.
-                double dFspan = (fMax - fMin) / r.Width;   // Hz per px
-                double dDbSpan = (dbTop - dbBottom) / r.Height; // dB per px
+                double hzPerPx = (fMax - fMin) / r.Width;   // Hz per px
+                double dbPerPx = (dbTop - dbBottom) / r.Height; // dB per px
                 // dx>0 (cursor right) → focus moves left in Hz; dy>0 (cursor down) → focus moves up in dB.
-                var dfHz = -(pos2.X - panLast.X) * dFspan;
-                var ddb = (pos2.Y - panLast.Y) * dDbSpan;
+                var dfHz = -(pos.X - panLast.X) * hzPerPx;
+                var ddb = (pos.Y - panLast.Y) * dbPerPx;
                 fMin += dfHz; fMax += dfHz;
                 dbBottom += ddb; dbTop += ddb;
                 ClampView();
                 // The anchor is updated after every applied step. Without this, each move would
                 // re-apply the whole distance from the press point.
-                panLast = pos2;
+                panLast = pos;
                 InvalidateVisual();
             }
             e.Handled = true;
@@ -608,16 +607,16 @@ public sealed class SpectrumPlot : Control
     {
         if (vm == null) return null;
         // Current view
-        double Fmin, Fmax;
+        double f0, f1;
         if (auto)
         {
-            ComputeAuto(out Fmin, out Fmax, out _, out _);
+            ComputeAuto(out f0, out f1, out _, out _);
         }
-        else { Fmin = fMin; Fmax = fMax; }
+        else { f0 = fMin; f1 = fMax; }
         var plot = PlotRect();
         // This uses the same clamping formula as Hz2X in Render, so a band edge outside the view
         // is hit-tested where it is drawn, at the plot border.
-        double X(double hz) => plot.X + (Math.Clamp(hz, Fmin, Fmax) - Fmin) / (Fmax - Fmin) * plot.Width;
+        double X(double hz) => plot.X + (Math.Clamp(hz, f0, f1) - f0) / (f1 - f0) * plot.Width;
         var xLo = X(BandLow);
         var xHi = X(BandHigh);
         var dLo = Math.Abs(pointerX - xLo);

@@ -115,8 +115,8 @@ public sealed class WaterfallPlot : Control
         // Skips drawing when the area left after padding is 10 pixels or less in either direction.
         if (right - left <= 10 || bottom - top <= 10) return;
 
-        var local = vm;
-        if (local is null)
+        var model = vm;
+        if (model is null)
         {
             DrawAxisLabels(ctx, left, top, right, bottom);
             return;
@@ -124,12 +124,12 @@ public sealed class WaterfallPlot : Control
 
         EnsureBitmap();
         if (bitmap is null) return;
-        PaintBitmapFromRows(local);
+        PaintBitmapFromRows(model);
 
         // Blit the bitmap scaled to the plot area.
         var dst = new Rect(left, top, right - left, bottom - top);
         // The source rectangle must match the 512×256 size made in EnsureBitmap.
-        var src = new Rect(0, 0, 512, 256);
+        var src = new Rect(0, 0, WaterfallViewModel.RowBins, WaterfallViewModel.RowCount);
         ctx.DrawImage(bitmap, src, dst);
 
         DrawBandGuides(ctx, left, top, right, bottom);
@@ -141,17 +141,17 @@ public sealed class WaterfallPlot : Control
     {
         if (bitmap is not null) return;
         bitmap = new WriteableBitmap(
-            new PixelSize(512, 256),
+            new PixelSize(WaterfallViewModel.RowBins, WaterfallViewModel.RowCount),
             new Vector(96, 96),
             PixelFormat.Bgra8888,
             AlphaFormat.Opaque);
     }
 
-    private unsafe void PaintBitmapFromRows(WaterfallViewModel local)
+    private unsafe void PaintBitmapFromRows(WaterfallViewModel model)
     {
         if (bitmap is null) return;
-        double floorDb = local.FloorDb, ceilDb = local.CeilDb;
-        int cols = 512, rows = 256;
+        double floorDb = model.FloorDb, ceilDb = model.CeilDb;
+        int cols = WaterfallViewModel.RowBins, rows = WaterfallViewModel.RowCount;
 
         using var fb = bitmap.Lock();
         byte* basePtr = (byte*)fb.Address;
@@ -159,7 +159,7 @@ public sealed class WaterfallPlot : Control
 
         // Holding the view model's lock stops rows and the head from changing mid-copy; the bitmap
         // is locked first, so nothing inside this block should take the bitmap lock again.
-        lock (local.RowsLock)
+        lock (model.RowsLock)
         {
             var rowsArr = Rows;
             int head = RowHead;
@@ -197,17 +197,17 @@ public sealed class WaterfallPlot : Control
         if (t < 0) t = 0;
         if (t > 1) t = 1;
         // Stops must be sorted by position, starting at 0 and ending at 1, for this search to find
-        // the right segment. Example: t = 0.6 lies between 0.5 and 0.75, local = 0.4, so red =
+        // the right segment. Example: t = 0.6 lies between 0.5 and 0.75, frac = 0.4, so red =
         // 0x2D + (0x14 - 0x2D) * 0.4 ≈ 0x23.
         for (int i = 1; i < GradientStops.Length; i++)
         {
             if (t <= GradientStops[i].pos)
             {
                 double span = GradientStops[i].pos - GradientStops[i - 1].pos;
-                double local = span > 0 ? (t - GradientStops[i - 1].pos) / span : 0;
-                byte r = (byte)(GradientStops[i - 1].r + (GradientStops[i].r - GradientStops[i - 1].r) * local);
-                byte g = (byte)(GradientStops[i - 1].g + (GradientStops[i].g - GradientStops[i - 1].g) * local);
-                byte b = (byte)(GradientStops[i - 1].b + (GradientStops[i].b - GradientStops[i - 1].b) * local);
+                double frac = span > 0 ? (t - GradientStops[i - 1].pos) / span : 0;
+                byte r = (byte)(GradientStops[i - 1].r + (GradientStops[i].r - GradientStops[i - 1].r) * frac);
+                byte g = (byte)(GradientStops[i - 1].g + (GradientStops[i].g - GradientStops[i - 1].g) * frac);
+                byte b = (byte)(GradientStops[i - 1].b + (GradientStops[i].b - GradientStops[i - 1].b) * frac);
                 return ((uint)r << 16) | ((uint)g << 8) | b;
             }
         }
