@@ -69,7 +69,7 @@ public sealed class ScopePlot : Control
         IsHitTestVisible = true;
     }
 
-    protected override void OnDataContextChanged(System.EventArgs e)
+    protected override void OnDataContextChanged(EventArgs e)
     {
         base.OnDataContextChanged(e);
         // Unsubscribe from the previous view model first; otherwise each DataContext change would

@@ -27,7 +27,7 @@ public partial class LevelView : UserControl
         if (gaugeKs2Ref != null) gaugeKs2Ref.ThresholdChanged += OnKs2ThresholdChanged;
     }
 
-    protected override void OnDataContextChanged(System.EventArgs e)
+    protected override void OnDataContextChanged(EventArgs e)
     {
         base.OnDataContextChanged(e);
         // Detach from the previous view model first, so a replaced model neither keeps pushing
