@@ -22,7 +22,7 @@ public sealed class DiagnosticsViewModel : ViewModelBase, IDisposable
         refreshTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(RefreshIntervalMs) };
         // Every value below reads the parent on demand, so one all-properties change refreshes
         // the whole tab.
-        refreshTimer.Tick += (_, _) => Raise();
+        refreshTimer.Tick += (_, _) => Raise(null);
         refreshTimer.Start();
     }
 

@@ -77,6 +77,14 @@ public class RemoteTests
         Assert.Equal(board.Serial, watcherMain.SerialNumber);
         Assert.True(sharer.HasPeer);
 
+        // The join opens Level on the sharer; after that, navigation at either end moves the other
+        // to the same data view.
+        Until(() => sharerMain.SelectedNavItem?.Title == "Level");
+        sharerMain.SelectedNavItem = sharerMain.NavItems.First(n => n.Title == "Spectrum");
+        Until(() => watcherMain.SelectedNavItem?.Title == "Spectrum");
+        watcherMain.SelectedNavItem = watcherMain.NavItems.First(n => n.Title == "Scope");
+        Until(() => sharerMain.SelectedNavItem?.Title == "Scope");
+
         // A setting changed on the watcher goes watcher → hub → sharer → the sharer's board.
         watcherMain.RequestSetThreshold(21f);
         Until(() => board.Channels[0].KnockThreshold == 21f);

@@ -40,9 +40,10 @@ public class ShellTests
         var diag = Assert.IsType<DiagnosticsViewModel>(main.ActiveTabContent);
         Assert.Single(sent, s => s.StartsWith("set-threshold 42", StringComparison.Ordinal));
 
-        // Diagnostics refreshes while shown and stops once navigated away from.
+        // Diagnostics refreshes every value (an all-properties change) while shown and stops once
+        // navigated away from.
         int refreshes = 0;
-        diag.PropertyChanged += (_, _) => refreshes++;
+        diag.PropertyChanged += (_, e) => refreshes += e.PropertyName is null ? 1 : 0;
         await Pump(700);
         Assert.True(refreshes > 0);
 
