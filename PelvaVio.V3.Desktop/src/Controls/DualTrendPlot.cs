@@ -380,8 +380,6 @@ public sealed class DualTrendPlot : Control
 
     // One decimal at every size, so half-step grid lines (e.g. 10.5) keep their own label.
     private static string FormatValue(double v) =>
-        v >= 100 ? v.ToString("0.#") :
-        v >= 10 ? v.ToString("0.#") :
         v.ToString("0.#");
 
     /// <summary>
